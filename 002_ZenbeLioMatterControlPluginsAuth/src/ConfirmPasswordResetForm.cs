@@ -1,0 +1,51 @@
+using System;
+using ZenbeLio.Agg;
+using ZenbeLio.Agg.Transform;
+using ZenbeLio.Agg.Font;
+using ZenbeLio.Agg.Image;
+using ZenbeLio.Agg.UI;
+using ZenbeLio.Agg.VertexSource;
+using ZenbeLio.Localizations;
+
+namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
+{
+	public class ConfirmPasswordResetForm : AuthenticationFormBase
+	{
+		Button saveButton;
+
+		public ConfirmPasswordResetForm(AuthenticationFormWindow parentWindow) : base(LocalizedString.Localize("Password update complete"), parentWindow)
+		{
+		}
+
+		protected override void SetFormValidation()
+		{
+		}
+
+		protected override void AddHandlers()
+		{
+			saveButton.Click += new EventHandler(SubmitForm);
+		}
+
+		protected override void AddFormElements()
+		{
+			saveButton = textImageButtonFactory.Generate(LocalizedString.Localize("Continue"));
+			saveButton.DebugShowBounds = true;
+			linkButtonFactory.fontSize = 10;
+			FlowLayoutWidget successMessageContainer = new FlowLayoutWidget(FlowDirection.TopToBottom);
+			successMessageContainer.HAnchor = HAnchor.ParentLeftRight;
+
+			GuiWidget successMessage = LabelGenerator(LocalizedString.Localize("Success! Your password has been updated."));
+			GuiWidget loginMessage = LabelGenerator(LocalizedString.Localize("Please log in to continue."));
+			successMessageContainer.AddChild(successMessage);
+			successMessageContainer.AddChild(loginMessage);
+
+			formContainer.AddChild(successMessageContainer);
+			buttonBottomPanel.AddChild(saveButton);
+		}
+
+		protected override void DoSubmitForm()
+		{
+			parentWindow.ChangeToAccountLogin();
+		}
+	}
+}
