@@ -44,10 +44,10 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 		protected override void SetFormValidation()
 		{
-			formFields.Add(new FormField(fullnameField, fullnameErrorMessage, AuthenticationFormBase.stringValidationHandlers));
-			formFields.Add(new FormField(addressOneField, addressErrorMessage, AuthenticationFormBase.stringValidationHandlers));
-			formFields.Add(new FormField(cityField, cityErrorMessage, AuthenticationFormBase.stringValidationHandlers));
-			formFields.Add(new FormField(zipField, zipErrorMessage, AuthenticationFormBase.stringValidationHandlers));
+			formFields.Add(new FormField(fullnameField, fullnameErrorMessage, stringValidationHandlers));
+			formFields.Add(new FormField(addressOneField, addressErrorMessage, stringValidationHandlers));
+			formFields.Add(new FormField(cityField, cityErrorMessage, stringValidationHandlers));
+			formFields.Add(new FormField(zipField, zipErrorMessage, stringValidationHandlers));
 		}
 
 		protected override void AddHandlers()

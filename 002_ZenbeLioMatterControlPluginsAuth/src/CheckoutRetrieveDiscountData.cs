@@ -7,7 +7,6 @@ using ZenbeLio.Agg;
 using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.Font;
 using ZenbeLio.Agg.UI;
-using ZenbeLio.Agg.VertexSource;
 
 using ZenbeLio.MatterControl;
 using ZenbeLio.MatterControl.VersionManagement;

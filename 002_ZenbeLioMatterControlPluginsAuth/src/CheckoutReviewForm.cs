@@ -7,7 +7,6 @@ using ZenbeLio.Agg;
 using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.Font;
 using ZenbeLio.Agg.UI;
-using ZenbeLio.Agg.VertexSource;
 using ZenbeLio.Localizations;
 
 using ZenbeLio.MatterControl;
@@ -57,7 +56,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 		protected override void AddHandlers()
 		{
-			cancelButton.Click += (sender, e) => this.parentCheckoutWindow.ChangeToWelcomeGreeting();
+			cancelButton.Click += (sender, e) => parentCheckoutWindow.CloseOnIdle();
 			saveButton.Click += SubmitForm;
 		}
 

@@ -1,10 +1,8 @@
 using System;
 using ZenbeLio.Agg;
-using ZenbeLio.Agg.Transform;
 using ZenbeLio.Agg.Font;
 using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.UI;
-using ZenbeLio.Agg.VertexSource;
 using ZenbeLio.Localizations;
 
 namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin

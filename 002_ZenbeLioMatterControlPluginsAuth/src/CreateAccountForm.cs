@@ -4,9 +4,7 @@ using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.PlatformAbstract;
 using ZenbeLio.Agg.UI;
 using ZenbeLio.Localizations;
-using ZenbeLio.MatterControl.ActionBar;
 using ZenbeLio.MatterControl.CustomWidgets;
-using ZenbeLio.MatterControl.Library;
 using ZenbeLio.MatterControl.VersionManagement;
 
 namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
@@ -63,7 +61,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			//Username label and field
 			FlowLayoutWidget usernamePanel = new FlowLayoutWidget(FlowDirection.TopToBottom);
 			usernamePanel.HAnchor = HAnchor.ParentLeftRight;
-			TextWidget usernameLabel = LabelGenerator("Username".Localize(), 12, 28);
+			GuiWidget usernameLabel = LabelGenerator("Username".Localize(), 12, 28);
 			usernamePanel.AddChild(usernameLabel);
 			usernameField = new MHTextEditWidget("", pointSize: 12, tabIndex: 0, messageWhenEmptyAndNotSelected: "Enter a username".Localize());
 			usernameField.Name = "Enter a username textbox";
@@ -76,7 +74,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			//Email label and field
 			FlowLayoutWidget emailPanel = new FlowLayoutWidget(FlowDirection.TopToBottom);
 			emailPanel.HAnchor = HAnchor.ParentLeftRight;
-			TextWidget emailLabel = LabelGenerator("Email".Localize(), 12, 28);
+			GuiWidget emailLabel = LabelGenerator("Email".Localize(), 12, 28);
 			emailPanel.AddChild(emailLabel);
 			emailField = new MHTextEditWidget("", pointSize: 12, tabIndex: 0, messageWhenEmptyAndNotSelected: "Enter your email address".Localize());
 			emailField.Name = "Enter email textbox";
@@ -92,7 +90,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 			FlowLayoutWidget fullPasswordWidget = new FlowLayoutWidget(FlowDirection.LeftToRight);
 			fullPasswordWidget.HAnchor = HAnchor.ParentLeftRight;
-			TextWidget passwordLabel = LabelGenerator("Password".Localize(), 12, 28);
+			GuiWidget passwordLabel = LabelGenerator("Password".Localize(), 12, 28);
 			passwordPanel.AddChild(passwordLabel);
 			passwordField = new MHPasswordTextEditWidget("", pointSize: 12, tabIndex: 0, messageWhenEmptyAndNotSelected: "Enter your password".Localize());
 			passwordField.Name = "Enter password textbox";
@@ -108,7 +106,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 			FlowLayoutWidget fullReenterPasswordWidget = new FlowLayoutWidget(FlowDirection.LeftToRight);
 			fullReenterPasswordWidget.HAnchor = HAnchor.ParentLeftRight;
-			TextWidget reenterPasswordLabel = LabelGenerator("Re-enter Password".Localize(), 12, 28);
+			GuiWidget reenterPasswordLabel = LabelGenerator("Re-enter Password".Localize(), 12, 28);
 			reenterPasswordPanel.AddChild(reenterPasswordLabel);
 			reenterPasswordField = new MHPasswordTextEditWidget("", pointSize: 12, tabIndex: 0, messageWhenEmptyAndNotSelected: "Confirm your Password".Localize());
 			reenterPasswordField.Name = "Confirm your password textbox";

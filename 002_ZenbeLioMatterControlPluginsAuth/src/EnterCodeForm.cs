@@ -31,6 +31,11 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
             formFields.Add(new FormField(redemptionCodeField, redemptionCodeErrorMessage, stringValidationHandlers));
         }
 
+        private void CancelButton_Click(object sender, EventArgs e)
+        {
+            parentWindow.CloseOnIdle();
+        }
+
         protected override void AddHandlers()
         {
             cancelButton.Click += new EventHandler(CancelButton_Click);

@@ -4,9 +4,7 @@ using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.PlatformAbstract;
 using ZenbeLio.Agg.UI;
 using ZenbeLio.Localizations;
-using ZenbeLio.MatterControl.ActionBar;
 using ZenbeLio.MatterControl.CustomWidgets;
-using ZenbeLio.MatterControl.Library;
 using ZenbeLio.MatterControl.VersionManagement;
 using ZenbeLio.VectorMath;
 
@@ -54,7 +52,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			//Email label + Field
 			FlowLayoutWidget usernamePanel = new FlowLayoutWidget(FlowDirection.TopToBottom);
 			usernamePanel.HAnchor = HAnchor.ParentLeftRight;
-			TextWidget usernameLabel = LabelGenerator("Email Address".Localize(), 12, 28);
+			GuiWidget usernameLabel = LabelGenerator("Email Address".Localize(), 12, 28);
 			usernamePanel.AddChild(usernameLabel);
 			emailField = new MHTextEditWidget("", pointSize: 12, tabIndex: 0, messageWhenEmptyAndNotSelected: "Enter your email address".Localize());
 			emailField.HAnchor = HAnchor.ParentLeftRight;

@@ -5,10 +5,7 @@ using System.IO;
 
 using ZenbeLio.Agg;
 using ZenbeLio.Agg.Image;
-using ZenbeLio.Agg.Image.ScanConvertors;
-using ZenbeLio.Agg.Platform;
 using ZenbeLio.Agg.PlatformAbstract;
-using ZenbeLio.Agg.ImageProcessing;
 
 using ZenbeLio.MatterControl.PrintLibrary;
 using ZenbeLio.MatterControl.SlicerConfiguration;

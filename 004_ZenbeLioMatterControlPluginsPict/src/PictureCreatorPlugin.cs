@@ -3,7 +3,6 @@ using System.IO;
 
 using ZenbeLio.Agg;
 using ZenbeLio.Agg.Image;
-using ZenbeLio.Agg.Platform;
 using ZenbeLio.Agg.PlatformAbstract;
 using ZenbeLio.Localizations;
 

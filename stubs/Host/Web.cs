@@ -57,23 +57,8 @@ namespace ZenbeLio.MatterControl
 	}
 }
 
-namespace ZenbeLio.MatterControl.VersionManagement
+namespace ZenbeLio.MatterControl
 {
-	public class ResponseErrorEventArgs : EventArgs
-	{
-		public JsonResponseDictionary ResponseValues { get; set; }
-	}
-
-	public class ResponseSuccessEventArgs<T> : EventArgs
-	{
-		public T ResponseItem { get; set; }
-	}
-
-	public class ResponseErrorEventArgs<T> : EventArgs
-	{
-		public T ResponseItem { get; set; }
-	}
-
 	public class RequestManager
 	{
 		public string LastResponse { get; private set; }
@@ -115,6 +100,24 @@ namespace ZenbeLio.MatterControl.VersionManagement
 			return LastResponse;
 		}
 	}
+}
+
+namespace ZenbeLio.MatterControl.VersionManagement
+{
+	public class ResponseErrorEventArgs : EventArgs
+	{
+		public JsonResponseDictionary ResponseValues { get; set; }
+	}
+
+	public class ResponseSuccessEventArgs<T> : EventArgs
+	{
+		public T ResponseItem { get; set; }
+	}
+
+	public class ResponseErrorEventArgs<T> : EventArgs
+	{
+		public T ResponseItem { get; set; }
+	}
 
 	public class WebRequestBase
 	{
@@ -138,6 +141,11 @@ namespace ZenbeLio.MatterControl.VersionManagement
 		protected virtual string getJsonToSend()
 		{
 			return JsonConvert.SerializeObject(requestValues);
+		}
+
+		protected string SerializeObject(object value)
+		{
+			return JsonConvert.SerializeObject(value);
 		}
 
 		public virtual void Request()

@@ -149,7 +149,7 @@ namespace CloudServices.Socketeer
 				ExecuteRequest("events/get-file-transfer", new
 				{
 					TransferToken = transferToken,
-					SessionToken = AuthenticationPlugin.AuthenticationData.Instance.Get("ActiveSessionKey"),
+					SessionToken = ZenbeLio.MatterControl.Plugins.AuthenticationPlugin.AuthenticationData.Instance.Get("ActiveSessionKey"),
 					ClientToken = ApplicationSettings.Instance.Get("ClientToken"),
 					DeviceToken = ActivePrinterProfile.Instance.ActivePrinter.DeviceToken
 				}));
@@ -355,7 +355,7 @@ namespace CloudServices.Socketeer
 			});
 		}
 
-		private async void DigitalItem_RequestSucceededAsync(object sender, VersionManagement.ResponseSuccessEventArgs<DigitalItemRetrieveResponse> e)
+		private async void DigitalItem_RequestSucceededAsync(object sender, ZenbeLio.MatterControl.VersionManagement.ResponseSuccessEventArgs<DigitalItemRetrieveResponse> e)
 		{
 			DigitalItemRetrieveResponse ds = e.ResponseItem;
 			if (ds.Status == "success")

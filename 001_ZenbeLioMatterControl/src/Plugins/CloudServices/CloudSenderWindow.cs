@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using ZenbeLio.Agg;
 using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.UI;
-using ZenbeLio.Agg.UI.Examples;
 using ZenbeLio.Localizations;
 using ZenbeLio.MatterControl.DataStorage;
 using ZenbeLio.MatterControl.PrintQueue;

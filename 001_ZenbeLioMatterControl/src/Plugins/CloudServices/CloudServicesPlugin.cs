@@ -11,13 +11,9 @@ using System.IO.Compression;
 using ZenbeLio.MatterControl.PluginSystem;
 using ZenbeLio.MatterControl.VersionManagement;
 using ZenbeLio.MatterControl.DataStorage;
-using ZenbeLio.MatterControl.DataStorage.QueryClasses;
-using ZenbeLio.MatterControl.PrintHistory;
 using ZenbeLio.MatterControl.PrintQueue;
 using ZenbeLio.MatterControl.PrinterCommunication;
-using ZenbeLio.MatterControl.PrinterControls.PrinterConnections;
 using ZenbeLio.MatterControl.SlicerConfiguration;
-using ZenbeLio.MatterControl.Plugins.PrintNotifications;
 using ZenbeLio.MatterControl.Plugins.AuthenticationPlugin;
 using ZenbeLio.MatterControl.Plugins.CloudServices;
 
@@ -171,10 +167,22 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 		private void onImageUploadUrlReceived(object sender, EventArgs e)
 		{
+			uploadUrlRequest.RequestSucceeded -= onImageUploadUrlReceived;
+			if (System.IO.File.Exists(System.IO.Path.Combine(ApplicationDataStorage.Instance.ApplicationTempDataPath, imageFileName)))
+			{
+				uploadImage(sender, e);
+			}
+			else
+			{
+				SendPrintEvent(null, null);
+			}
 		}
 
 		private void uploadImage(object sender, EventArgs e)
 		{
+			uploadRequest = new RequestImageUpload(uploadUrlRequest.UploadUrl, System.IO.Path.Combine(ApplicationDataStorage.Instance.ApplicationTempDataPath, imageFileName));
+			uploadRequest.RequestSucceeded += onImageUploadComplete;
+			uploadRequest.Request();
 		}
 
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using Newtonsoft.Json;
 using ZenbeLio.Agg;
 using ZenbeLio.Localizations;
-using ZenbeLio.MatterControl.Communication;
 using ZenbeLio.MatterControl.VersionManagement;
 using ZenbeLio.MatterControl.Plugins.AuthenticationPlugin;
 

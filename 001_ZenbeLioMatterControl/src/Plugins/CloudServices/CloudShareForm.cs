@@ -288,6 +288,16 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			buttonBottomPanel.AddChild(cancelButton);
 		}
 
+		private void CancelButton_Click(object sender, EventArgs e)
+		{
+			parentWindow.CloseOnIdle();
+		}
+
+		private void DoneButton_Click(object sender, EventArgs e)
+		{
+			parentWindow.CloseOnIdle();
+		}
+
 		protected void AddHandlers()
 		{
 			cancelButton.Click += CancelButton_Click;

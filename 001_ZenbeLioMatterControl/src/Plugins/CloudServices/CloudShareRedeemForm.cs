@@ -1,13 +1,10 @@
 using ZenbeLio.Agg;
 using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.UI;
-using ZenbeLio.Agg.VertexSource;
 using ZenbeLio.Localizations;
-using ZenbeLio.MatterControl.Communication;
 using ZenbeLio.MatterControl.CustomWidgets;
 using ZenbeLio.MatterControl.DataStorage;
 using ZenbeLio.MatterControl.FieldValidation;
-using ZenbeLio.MatterControl.Library;
 using ZenbeLio.MatterControl.Plugins;
 using ZenbeLio.MatterControl.Plugins.AuthenticationPlugin;
 using ZenbeLio.MatterControl.PrintQueue;

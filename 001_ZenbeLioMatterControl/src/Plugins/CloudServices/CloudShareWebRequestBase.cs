@@ -1,5 +1,4 @@
 using System;
-using ZenbeLio.MatterControl.Communication;
 using ZenbeLio.MatterControl.VersionManagement;
 using ZenbeLio.MatterControl.Plugins.AuthenticationPlugin;
 

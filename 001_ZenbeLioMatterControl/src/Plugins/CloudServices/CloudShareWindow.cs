@@ -2,7 +2,6 @@ using System;
 using ZenbeLio.Agg;
 using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.UI;
-using ZenbeLio.Agg.UI.Examples;
 using ZenbeLio.Localizations;
 using ZenbeLio.VectorMath;
 

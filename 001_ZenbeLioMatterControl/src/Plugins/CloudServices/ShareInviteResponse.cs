@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using ZenbeLio.Agg;
-using ZenbeLio.MatterControl.Communication;
 using ZenbeLio.MatterControl.VersionManagement;
 using ZenbeLio.MatterControl.Plugins.AuthenticationPlugin;
 

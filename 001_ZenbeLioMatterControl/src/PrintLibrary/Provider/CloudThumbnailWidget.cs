@@ -1,10 +1,7 @@
 using ZenbeLio.Agg;
 using ZenbeLio.Agg.Image;
 using ZenbeLio.Agg.UI;
-using ZenbeLio.Agg.VertexSource;
 using ZenbeLio.Localizations;
-using ZenbeLio.MatterControl.ActionBar;
-using ZenbeLio.MatterControl.DesignTools;
 using ZenbeLio.MatterControl.PartPreviewWindow;
 using ZenbeLio.MatterControl.Plugins.CloudServices.CloudLibrary;
 using ZenbeLio.MatterControl.PrintLibrary;

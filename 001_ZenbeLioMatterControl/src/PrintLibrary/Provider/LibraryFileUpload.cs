@@ -132,13 +132,13 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 
 				if (ReportProgressAction != null)
 				{
-					ReportProgressAction.Invoke((double)byteSum / (double)fileSize, "Uploading...".Localize(), ref contineProcessing);
+					ReportProgressAction.Invoke((double)byteSum / (double)fileSize, "Uploading...".Localize(), out contineProcessing);
 				}
 			}
 
 			if (ReportProgressAction != null)
 			{
-				ReportProgressAction.Invoke(1, "Uploading...".Localize(), ref contineProcessing);
+				ReportProgressAction.Invoke(1, "Uploading...".Localize(), out contineProcessing);
 			}
 
 			fileStream.Close();

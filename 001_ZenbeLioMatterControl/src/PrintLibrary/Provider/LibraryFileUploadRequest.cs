@@ -35,7 +35,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 				requestValues[keyValue.Key] = keyValue.Value;
 			}
 
-			this.uri = LibraryProviderCloud.DfsRootUrl + "/api/1/client/file/get-upload-url";
+			this.uri = LibraryProviderCloud.DfsRootUrl + "api/1/client/file/get-upload-url";
 		}
 	}
 }

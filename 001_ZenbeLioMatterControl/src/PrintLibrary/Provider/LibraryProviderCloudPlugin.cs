@@ -26,7 +26,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 
 		public override LibraryProvider CreateLibraryProvider(LibraryProvider parentLibraryProvider, System.Action<LibraryProvider> setCurrentLibraryProvider)
 		{
-			return new LibraryProviderCloud(parentLibraryProvider, setCurrentLibraryProvider, "LibraryProviderCloudKey", null, null, "Cloud Library".Localize());
+			return new LibraryProviderCloud(parentLibraryProvider, setCurrentLibraryProvider, "LibraryProviderCloudKey", null, null, "Cloud Library".Localize(), false);
 		}
 
 		public override ImageBuffer GetFolderImage()
