@@ -66,6 +66,7 @@ namespace ZenbeLio.MatterControl
 
 			column.AddChild(BuildPrinter());
 			column.AddChild(BuildQueue());
+			libraryView.Parent?.RemoveChild(libraryView);
 			column.AddChild(libraryView);
 			BuildLibrary();
 			AddChild(column);
