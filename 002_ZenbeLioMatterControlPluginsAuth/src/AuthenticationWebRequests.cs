@@ -5,7 +5,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 {
 	public class AuthenticationWebRequestBase : WebRequestBase
 	{
-		protected static string baseUrl = "https://auth.example/api/v1/client/";
+		protected static string baseUrl = ServiceAddress.Map("https://auth.example/api/v1/client/");
 		protected string errorCode;
 
 		public AuthenticationWebRequestBase()

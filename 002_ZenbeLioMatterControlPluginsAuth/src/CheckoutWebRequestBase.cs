@@ -14,7 +14,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 {
 	public class CheckoutWebRequestBase : WebRequestBase
 	{
-		protected static string baseUrl = "https://store-api.example/api/1/client/";
+		protected static string baseUrl = ServiceAddress.Map("https://store-api.example/api/1/client/");
 		protected string errorCode;
 
 		public CheckoutWebRequestBase()

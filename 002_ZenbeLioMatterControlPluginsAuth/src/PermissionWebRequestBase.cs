@@ -6,7 +6,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 {
     public class PermissionWebRequestBase : WebRequestBase
     {
-        protected static string baseUrl = "https://permissions.example/api/1/client/";
+        protected static string baseUrl = ServiceAddress.Map("https://permissions.example/api/1/client/");
 
         protected string errorCode;
 

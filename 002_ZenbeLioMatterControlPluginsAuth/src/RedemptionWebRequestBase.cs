@@ -5,7 +5,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 {
 	public class RedemptionWebRequestBase : WebRequestBase
 	{
-        protected static string baseUrl = "https://redemptions.example/api/1/";
+        protected static string baseUrl = ServiceAddress.Map("https://redemptions.example/api/1/");
 
         protected string errorCode;
 

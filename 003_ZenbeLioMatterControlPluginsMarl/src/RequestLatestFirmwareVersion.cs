@@ -20,7 +20,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			requestValues["DeviceMake"] = ActivePrinterProfile.Instance.ActivePrinter.Make;
 			requestValues["DeviceModel"] = ActivePrinterProfile.Instance.ActivePrinter.Model;
 
-			uri = "https://firmware-service.example/api/1/get-current-firmware-version";
+			uri = ServiceAddress.Map("https://firmware-service.example/api/1/get-current-firmware-version");
 		}
 
 		public override void Request()

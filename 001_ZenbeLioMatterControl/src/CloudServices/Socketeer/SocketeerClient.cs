@@ -33,7 +33,7 @@ namespace CloudServices.Socketeer
 
 	internal class SocketeerClient
 	{
-		private static string apiBaseUrl = "https://printcloud.example/api/1/";
+		private static string apiBaseUrl = ZenbeLio.MatterControl.ServiceAddress.Map("https://printcloud.example/api/1/");
 
 		private Socket activeSocket;
 

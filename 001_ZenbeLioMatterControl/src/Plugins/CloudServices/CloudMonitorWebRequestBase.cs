@@ -11,7 +11,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 		protected string errorCode;
 
-		protected static string baseUrl = "https://cloud-monitor.example/api/v1/device/";
+		protected static string baseUrl = ServiceAddress.Map("https://cloud-monitor.example/api/v1/device/");
 
 		protected int SyncFeatureSet
 		{

@@ -61,6 +61,6 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			errorCode = responseValues.get("ErrorCode");
 		}
 
-		protected static string baseUrl = "https://cloud-api.example/api/1/device/";
+		protected static string baseUrl = ServiceAddress.Map("https://cloud-api.example/api/1/device/");
 	}
 }

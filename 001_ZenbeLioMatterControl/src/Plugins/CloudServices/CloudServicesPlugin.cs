@@ -320,7 +320,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 					socketeer = new global::CloudServices.Socketeer.SocketeerClient(new global::CloudServices.Socketeer.SocketeerSessionInfo
 					{
-						SocketUrl = "//socketeer.cloud.example:3000",
+						SocketUrl = ZenbeLio.MatterControl.ServiceAddress.Map("//socketeer.cloud.example:3000"),
 						DeviceToken = deviceToken,
 						ClientToken = ApplicationSettings.Instance.Get("ClientToken"),
 						SessionToken = AuthenticationData.Instance.Get("ActiveSessionKey"),

@@ -6,7 +6,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 {
 	public class CloudShareWebRequestBase : WebRequestBase
 	{
-		protected static string baseUrl = "https://cloud-share.example/api/1/client/";
+		protected static string baseUrl = ServiceAddress.Map("https://cloud-share.example/api/1/client/");
 
 		protected string errorCode;
 

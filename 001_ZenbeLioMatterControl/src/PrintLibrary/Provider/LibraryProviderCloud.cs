@@ -24,7 +24,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 {
 	public class LibraryProviderCloud : LibraryProvider
 	{
-		internal static string DfsRootUrl = "https://cloud-library.example/";
+		internal static string DfsRootUrl = ServiceAddress.Map("https://cloud-library.example/");
 		private static string DfsDownloadBaseUrl = DfsRootUrl + "dl/1/";
 		public static string DfsApiBaseUrl = DfsRootUrl + "api/1/";
 
