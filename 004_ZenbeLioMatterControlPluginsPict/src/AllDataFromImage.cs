@@ -79,6 +79,11 @@ namespace ZenbeLio.MatterControl.Plugins.PictureCreator
                 // make a reasonable scale for the work
                 Scale = Math.Min(100.0 / originalImage.Width, 100.0 / originalImage.Height) / 1000;
                 thresholdFunction = new MapOnMaxIntensity(startThreshold, endThreshold);
+
+                // the dark parts are the part: outlines in thousandths of a pixel, which Scale turns into mm
+                marchingSquaresData = new MarchingSquaresByte(originalImage, color => 1 - thresholdFunction.Threshold0To1(color));
+                polygonShape = marchingSquaresData.CreateOutlines().ConvertAll(outline => outline.ConvertAll(point => new ClipperLib.IntPoint(point.X * 1000, point.Y * 1000)));
+                displayLineSegments = marchingSquaresData.LineSegments;
             }
         }
     }

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using ZenbeLio.Agg.PlatformAbstract;
 using ZenbeLio.Agg.UI;
 using ZenbeLio.MatterControl.PluginSystem;
 using ZenbeLio.MatterControl.PrintLibrary.Provider;
@@ -48,6 +49,7 @@ namespace ZenbeLio.MatterControl
 				Environment.SetEnvironmentVariable(ServiceAddress.SettingName, start.Services.BaseUrl);
 			}
 			FileDialog.OpenFileDialogHandler = MainWindow.ShowOpenFileDialog;
+			StaticData.Instance.RootPath = Path.Combine(AppContext.BaseDirectory, "StaticData");
 
 			List<Type> types = Directory.GetFiles(AppContext.BaseDirectory, "ZenbeLioMatterControl*.dll")
 				.SelectMany(path => Assembly.LoadFrom(path).GetTypes())
