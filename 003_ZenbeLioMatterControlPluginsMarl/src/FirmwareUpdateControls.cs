@@ -270,6 +270,11 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			{
 				firmwareMessage.Text = String.Format("Update In Progress: {0}".Localize(), FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorMessage);
 			}
+			//A finished modification asks for a reconnect until the printer is connected again
+			else if (FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationCompleteFlag && !PrinterConnectionAndCommunication.Instance.PrinterIsConnected)
+			{
+				firmwareMessage.Text = FirmwareUpdateInfo.Instance.FirmwareUpdater.StatusMessage;
+			}
 			//If there's no printer selected or the selected printer isn't connected
 			else if (ActivePrinterProfile.Instance.ActivePrinter == null || !PrinterConnectionAndCommunication.Instance.PrinterIsConnected)
 			{

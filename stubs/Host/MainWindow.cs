@@ -99,7 +99,14 @@ namespace ZenbeLio.MatterControl
 
 			var controls = new FlowLayoutWidget(FlowDirection.TopToBottom) { Name = "ManualPrinterControls.ControlsContainer" };
 			printer.AddChild(controls);
-			UiThread.RunOnIdle(() => ManualPrinterControls.AddPluginControls.CallEvents(this, null));
+			UiThread.RunOnIdle(() =>
+			{
+				// only for the window's latest build: an earlier one's call would add the controls twice
+				if (printer.Parent?.Parent == this)
+				{
+					ManualPrinterControls.AddPluginControls.CallEvents(this, null);
+				}
+			});
 			return printer;
 		}
 
