@@ -188,6 +188,10 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 				firmwareThread.RunWorkerCompleted += new RunWorkerCompletedEventHandler(OnUpdateThreadComplete);
 				firmwareThread.RunWorkerAsync(this);
 			}
+			else
+			{
+				overrideFilePath = null;
+			}
 		}
 
 		#endregion

@@ -265,8 +265,8 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			{
 				firmwareMessage.Text = String.Format("Update In Progress: {0}".Localize(), FirmwareUpdateInfo.Instance.FirmwareUpdater.StatusMessage);
 			}
-			//If there's been some glitch in firmware modification, anywhere along the way, display the problem 
-			else if (FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorFlag)
+			//If there's been some glitch in firmware modification, anywhere along the way, display the problem until the printer is connected again
+			else if (FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorFlag && !PrinterConnectionAndCommunication.Instance.PrinterIsConnected)
 			{
 				firmwareMessage.Text = String.Format("Update In Progress: {0}".Localize(), FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorMessage);
 			}
