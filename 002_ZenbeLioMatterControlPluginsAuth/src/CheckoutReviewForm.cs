@@ -402,7 +402,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 		private void request_RequestFailed(object sender, EventArgs e)
 		{
-			UiThread.RunOnIdle(() => errorMessage.Text = "Oops! There was a problem processing your request.");
+			UiThread.RunOnIdle(() => { errorMessage.Text = "Oops! There was a problem processing your request."; errorMessage.Visible = true; });
 		}
 	}
 }
