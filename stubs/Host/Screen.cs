@@ -164,11 +164,11 @@ namespace ZenbeLio.MatterControl
 			}
 			if (widget is TextEditWidget)
 			{
-				return "{" + widget.Name + ": " + widget.Text + "}";
+				return "{" + Label(widget) + ": " + widget.Text + "}";
 			}
 			if (widget is DropDownList)
 			{
-				return "<" + widget.Name + ": " + widget.Text + ">";
+				return "<" + Label(widget) + ": " + widget.Text + ">";
 			}
 			if (widget is TextWidget)
 			{
@@ -179,6 +179,19 @@ namespace ZenbeLio.MatterControl
 				return (((TextWidget)widget).TextColor.Equals(RGBA_Bytes.Red) ? "! " : "") + widget.Text;
 			}
 			return string.IsNullOrEmpty(widget.Text) || widget is MHTextEditWidget ? null : widget.Text;
+		}
+
+		/// <summary>A field's or drop-down's name, else the text of the label just before it, as a person reads the form.</summary>
+		private static string Label(GuiWidget widget)
+		{
+			GuiWidget box = widget.Parent is MHTextEditWidget ? widget.Parent : widget;
+			if (!string.IsNullOrEmpty(widget.Name) || box.Parent == null)
+			{
+				return widget.Name;
+			}
+			GuiWidget before = box.Parent.Children.TakeWhile(c => c != box).LastOrDefault(c => c.Visible);
+			TextWidget label = before as TextWidget ?? before?.Children.OfType<TextWidget>().FirstOrDefault();
+			return label == null ? widget.Name : label.Text.Trim(' ', ':');
 		}
 
 		/// <summary>The visible widget whose text or name is the one given, in the newest window first.</summary>
@@ -201,7 +214,7 @@ namespace ZenbeLio.MatterControl
 			{
 				return null;
 			}
-			if (kind(widget) && (widget.Text == textOrName || widget.Name == textOrName || (widget.Parent is MHTextEditWidget && widget.Parent.Name == textOrName)))
+			if (kind(widget) && (widget.Text == textOrName || widget.Name == textOrName || (widget.Parent is MHTextEditWidget && widget.Parent.Name == textOrName) || ((widget is TextEditWidget || widget is DropDownList) && Label(widget) == textOrName)))
 			{
 				return widget;
 			}
