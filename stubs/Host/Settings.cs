@@ -23,7 +23,7 @@ namespace ZenbeLio.MatterControl.DataStorage
 				{
 					path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenbeLioMatterControl");
 				}
-				Directory.CreateDirectory(path);
+				Directory.CreateDirectory(Path.Combine(path, "cache"));
 				return path;
 			}
 		}
