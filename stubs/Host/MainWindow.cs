@@ -17,7 +17,7 @@ namespace ZenbeLio.MatterControl
 {
 	public class MainWindow : MatterControlApplication
 	{
-		private readonly List<LibraryProviderPlugin> libraryPlugins;
+		private List<LibraryProviderPlugin> libraryPlugins;
 		private readonly FlowLayoutWidget libraryView = new FlowLayoutWidget(FlowDirection.TopToBottom) { Name = "Library" };
 		private LibraryProvider currentProvider;
 		private List<LibraryProvider> rootProviders = new List<LibraryProvider>();
@@ -28,7 +28,14 @@ namespace ZenbeLio.MatterControl
 			this.libraryPlugins = libraryPlugins;
 			Title = "MatterControl";
 			Instance = this;
-			ApplicationController.Instance.ReloadAllRequested += (s, e) => Build();
+			ApplicationController.Instance.ReloadAllRequested += (s, e) =>
+			{
+				// A reload makes the library selector anew, at its root.
+				RenewLibraryPlugins();
+				currentProvider = null;
+				Build();
+			};
+			LibraryProviderSelector.LibraryRootNotice.RegisterEvent((s, e) => UiThread.RunOnIdle(RenewLibraryPlugins), ref unregisterEvents);
 			ApplicationController.Instance.SwitchToPurchasedLibraryRequested += (s, e) => OpenRootProvider("LibraryProviderPurchasedKey");
 			PrinterConnectionAndCommunication.Instance.CommunicationStateChanged.RegisterEvent((s, e) => UiThread.RunOnIdle(Build), ref unregisterEvents);
 			PrinterConnectionAndCommunication.Instance.FirmwareVersionRead.RegisterEvent((s, e) => UiThread.RunOnIdle(Build), ref unregisterEvents);
@@ -116,6 +123,12 @@ namespace ZenbeLio.MatterControl
 			buttons.AddChild(MakeButton("Send", () => QueueDataWidget.CallSendButtonFunction(QueueData.Instance.Items)));
 			queue.AddChild(buttons);
 			return queue;
+		}
+
+		// New plug-ins check again what they show (a change asks for a reload).
+		private void RenewLibraryPlugins()
+		{
+			libraryPlugins = libraryPlugins.Select(p => (LibraryProviderPlugin)Activator.CreateInstance(p.GetType())).ToList();
 		}
 
 		private void OpenRootProvider(string providerKey)

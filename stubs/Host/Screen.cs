@@ -54,7 +54,7 @@ namespace ZenbeLio.MatterControl
 		{
 			string command = line.Trim().Split(' ')[0];
 			string argument = line.Trim().Substring(command.Length).Trim();
-			string[] pair = argument.Split(new[] { " = " }, 2, StringSplitOptions.None);
+			string[] pair = argument.StartsWith("= ") ? new[] { "", argument.Substring(2) } : argument.Split(new[] { " = " }, 2, StringSplitOptions.None);
 			switch (command)
 			{
 				case "show":
