@@ -70,7 +70,7 @@ namespace ZenbeLio.MatterControl
 			LastResponse = null;
 			try
 			{
-				var request = (HttpWebRequest)WebRequest.Create(ServiceAddress.Map(uri));
+				var request = (HttpWebRequest)WebRequest.Create(uri);
 				request.Method = "POST";
 				request.ContentType = "application/json";
 				request.AllowAutoRedirect = allowAutoRedirect;

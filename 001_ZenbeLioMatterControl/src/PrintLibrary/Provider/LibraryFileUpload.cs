@@ -91,7 +91,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
 			byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
 
-			HttpWebRequest wr = (HttpWebRequest)System.Net.WebRequest.Create(ServiceAddress.Map(url));
+			HttpWebRequest wr = (HttpWebRequest)System.Net.WebRequest.Create(url);
 			wr.ContentType = "multipart/form-data; boundary=" + boundary;
 			wr.Method = "POST";
 			wr.KeepAlive = true;

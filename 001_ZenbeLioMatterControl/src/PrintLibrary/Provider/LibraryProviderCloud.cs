@@ -804,7 +804,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 				byte[] buffer = new byte[bufferSize];
 				using (FileStream fileStreamToCache = File.Create(downloadToFilename))
 				{
-					using (Stream stream = await client.GetStreamAsync(ServiceAddress.Map(uriToLoad)))
+					using (Stream stream = await client.GetStreamAsync(uriToLoad))
 					{
 						while (true)
 						{
