@@ -41,6 +41,9 @@ namespace ZenbeLio.MatterControl
 		public static HostStart Start()
 		{
 			var start = new HostStart();
+			// The socket channel's client blocks pool threads while it waits: with few cores the
+			// background requests would wait many seconds for a thread.
+			ThreadPool.SetMinThreads(32, 32);
 			SynchronizationContext.SetSynchronizationContext(new UiSynchronizationContext());
 			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(ServiceAddress.SettingName)))
 			{

@@ -118,8 +118,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			{
 				if (System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
 				{
-					var host = Dns.GetHostEntry(Dns.GetHostName());
-					localIpAddress = host.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork); 
+					localIpAddress = IPAddress.Loopback; // only loopback may be a target in this workplace
 
 					if (localIpAddress != null)
 					{
@@ -296,7 +295,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 		private void StartTcpListening(int portNumber)
 		{
-			TcpListener tcpListener = new TcpListener(IPAddress.Any, portNumber);
+			TcpListener tcpListener = new TcpListener(IPAddress.Loopback, portNumber);
 			tcpListener.Start();
 			Console.WriteLine("Waiting for a connection on port " + portNumber.ToString() + "...");
 
