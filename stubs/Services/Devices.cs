@@ -62,6 +62,15 @@ namespace ZenbeLio.Services
 			device.RemoteAddress = call.RemoteAddress;
 		}
 
+		// What a device reported last, with its name, for tests to read; null for an unknown token.
+		public Dictionary<string, string> DeviceReport(string token)
+		{
+			lock (sync)
+			{
+				return token != null && devices.TryGetValue(token, out Device d) ? new Dictionary<string, string>(d.Reported) { ["Name"] = d.Name } : null;
+			}
+		}
+
 		private string DeviceToken(Call call)
 		{
 			Account account = SessionAccount(call);

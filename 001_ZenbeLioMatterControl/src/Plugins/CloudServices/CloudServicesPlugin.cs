@@ -62,6 +62,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 					}
 					else
 					{
+						CloudServicesListener.Instance.Stop();
 						// Close existing connecton and reset
 						if (socketeer != null)
 						{

@@ -168,8 +168,8 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
                 // Connect to the remote endpoint.
                 client.BeginConnect(remoteEP, new AsyncCallback(ConnectCallback), client);
-                // Continues only after ConnectCallback has completed the connection and set this
-                // event.
+                // Continues once ConnectCallback has completed the connection or failed; after a
+                // failed connect the transfer below throws on the unconnected socket.
                 connectDone.WaitOne();
 
                 // Transfer the file to the remote device
@@ -218,6 +218,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                connectDone.Set();
             }
         }
 
