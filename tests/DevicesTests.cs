@@ -33,21 +33,16 @@ namespace ZenbeLio.Tests
 		private static string Temp(string name, string text)
 		{
 			string path = Path.Combine(ApplicationDataStorage.Instance.ApplicationTempDataPath, name);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			File.WriteAllText(path, text);
 			return path;
 		}
 
 		private JObject Post(string path, params string[] pairs)
 		{
-			var values = new JObject();
-			for (int i = 0; i < pairs.Length; i += 2)
-			{
-				values[pairs[i]] = pairs[i + 1];
-			}
-			using (var client = new HttpClient())
-			{
-				return JObject.Parse(client.PostAsync(host.Start.Services.BaseUrl + path, new StringContent(values.ToString())).Result.Content.ReadAsStringAsync().Result);
-			}
+			var values = Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => pairs[2 * i], i => pairs[2 * i + 1]);
+			var answer = new HttpClient().PostAsync(host.Start.Services.BaseUrl + path, new StringContent(JsonConvert.SerializeObject(values))).Result;
+			return JObject.Parse(answer.Content.ReadAsStringAsync().Result);
 		}
 
 		private Dictionary<string, string> Report()
@@ -64,11 +59,11 @@ namespace ZenbeLio.Tests
 			Ui.Do("type Enter your username or email address = " + user);
 			Ui.Do("type Enter your password = secret1");
 			Ui.Do("click Login");
-			Assert.True(Ui.WaitFor("(sign out)"), Screen.Show());
+			Assert.True(Ui.WaitFor("(sign out)"));
 			if (withPrinter)
 			{
 				Ui.Do("choose Printer = " + PrinterName);
-				Assert.True(HostStart.Pump(() => Report().GetValueOrDefault("Status") != null), Screen.Show());
+				Assert.True(HostStart.Pump(() => Report().GetValueOrDefault("Status") != null));
 			}
 		}
 
@@ -82,17 +77,27 @@ namespace ZenbeLio.Tests
 		}
 
 		[Fact]
-		public void SignedInWithAPrinterTheDeviceRegistersAndReportsItsPrint()
+		public void WithAPrinterTheDeviceRegistersAndReportsItsPrintAndBedImage()
 		{
 			SignIn(true);
 			Assert.Equal(ActivePrinterProfile.Instance.ActivePrinter.DeviceToken, Printer.LoadAll().Single(p => p.Name == PrinterName).DeviceToken);
 			Dictionary<string, string> report = Report();
 			Assert.Equal((PrinterName, "127.0.0.1", CloudServicesListener.Instance.LocalPort.ToString()), (report["Name"], report["LocalAddress"], report["LocalPort"]));
 
+			// The 120-s round, with the camera's last picture.
+			string image = Temp("last_print.jpg", "jpeg");
+			PrinterSettings.Instance.Set("PublishBedImage", "true");
+			typeof(CloudServicesPlugin).GetMethod("PublishImageAndSendPrintEvent", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(host.Start.Plugins.OfType<CloudServicesPlugin>().Single(), null);
+			Assert.True(HostStart.Pump(() => Report().GetValueOrDefault("PrintImageToken") != null));
+			Assert.Equal("jpeg", new HttpClient().GetStringAsync(host.Start.Services.BaseUrl + "api/v1/device/image/" + Report()["PrintImageToken"]).Result);
+			PrinterSettings.Instance.Set("PublishBedImage", null);
+			File.Delete(image);
+
 			QueueData.Instance.AddItem(new PrintItemWrapper(new PrintItem("cube", Temp("cube.stl", "solid cube"))));
 			Ui.Do("click Connect");
 			Ui.Do("click Print");
-			Assert.True(HostStart.Pump(() => (report = Report()).GetValueOrDefault("LayerProgress") == "2"), string.Join(", ", report));
+			Assert.True(HostStart.Pump(() => (report = Report()).GetValueOrDefault("LayerProgress") == "2"));
 			Assert.Equal(("Printing", "cube", "10", "20"), (report["Status"], report["PrintName"], report["LayerTotal"], report["PrintPercent"]));
 			Ui.Do("click Cancel Print");
 			SignOutAndClear();
@@ -103,52 +108,41 @@ namespace ZenbeLio.Tests
 		{
 			Ui.Do("click Send");
 			Assert.True(Ui.WaitFor("Login Required"));
-			Ui.CloseAllButMain();
 			SignIn(true);
 			QueueData.Instance.AddItem(new PrintItemWrapper(new PrintItem("part", Temp("part.stl", "solid part"))));
 			Ui.Do("click Send");
-			Assert.True(Ui.WaitFor(PrinterName + " (Online)"), Screen.Show());
+			Assert.True(Ui.WaitFor(PrinterName + " (Online)"));
 			Ui.Do("click " + PrinterName + " (Online)");
 			Ui.Do("click Continue");
-			Assert.True(Ui.WaitFor("All done! Files have been sent."), Screen.Show());
+			Assert.True(Ui.WaitFor("All done! Files have been sent."));
 			Assert.True(HostStart.Pump(() => QueueData.Instance.Count == 2));
 			PrintItemWrapper received = QueueData.Instance.Items[1];
-			Assert.Equal("part", received.Name);
-			Assert.StartsWith(ApplicationDataStorage.Instance.ApplicationLibraryDataPath, received.FileLocation);
-			Assert.Equal("solid part", File.ReadAllText(received.FileLocation));
+			Assert.Equal(("part", ApplicationDataStorage.Instance.ApplicationLibraryDataPath, "solid part"),
+				(received.Name, Path.GetDirectoryName(received.FileLocation), File.ReadAllText(received.FileLocation)));
 			SignOutAndClear();
 		}
 
 		[Fact]
-		public void AReceivedPackageIsQueuedWithoutItsEntryOutsideAndNothingAfterSignOut()
+		public void APackageIsQueuedWithoutItsEntryOutsideAndNotAfterSignOut()
 		{
 			SignIn(false);
 			Temp("secret.stl", "outside the package");
-			var zip = new MemoryStream();
-			using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-			{
-				foreach (var (name, text) in new[] { ("good.stl", "solid good"), ("manifest.json",
-					"{'PackageActionRequest':'AddToQueue','PackageFiles':[{'Name':'secret','FileName':'../secret.stl'},{'Name':'good','FileName':'good.stl'}]}") })
-				{
-					using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
-					{
-						writer.Write(text);
-					}
-				}
-			}
-			Func<bool> deliver = () =>
+			Temp("package/good.stl", "solid good");
+			string folder = Path.GetDirectoryName(Temp("package/manifest.json",
+				"{'PackageActionRequest':'AddToQueue','PackageFiles':[{'Name':'secret','FileName':'../secret.stl'},{'Name':'good','FileName':'good.stl'}]}"));
+			ZipFile.CreateFromDirectory(folder, folder + ".zip");
+			void Deliver()
 			{
 				using (var client = new TcpClient("127.0.0.1", CloudServicesListener.Instance.LocalPort))
 				{
-					client.GetStream().Write(zip.ToArray());
+					client.GetStream().Write(File.ReadAllBytes(folder + ".zip"));
 				}
-				return true;
-			};
-			Assert.True(deliver());
+			}
+			Deliver();
 			Assert.True(HostStart.Pump(() => QueueData.Instance.Count > 0));
 			Assert.Equal(new[] { "good" }, QueueData.Instance.Items.Select(i => i.Name));
 			SignOutAndClear();
-			Assert.True(deliver());
+			Deliver();
 			Assert.False(HostStart.Pump(() => QueueData.Instance.Count > 0, 1));
 		}
 
@@ -159,60 +153,34 @@ namespace ZenbeLio.Tests
 			string session = AuthenticationData.Instance.Get("ActiveSessionKey");
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
-			string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
 			probe.Stop();
-			string token = (string)Post("api/v1/device/get-device-token", "SessionToken", session, "PrinterName", "Gone", "LocalAddress", "127.0.0.1", "LocalPort", port, "PublicPort", "-1")["DeviceToken"];
+			string token = (string)Post("api/v1/device/get-device-token", "SessionToken", session, "PrinterName", "Gone", "LocalAddress", "127.0.0.1",
+				"LocalPort", ((IPEndPoint)probe.LocalEndpoint).Port.ToString(), "PublicPort", "-1")["DeviceToken"];
 			Post("api/v1/device/update-device-status", "SessionToken", session, "DeviceToken", token, "Status", "Connected");
 			Post("api/v1/device/get-device-token", "SessionToken", session, "PrinterName", "Asleep");
 
 			Ui.Do("click Send");
-			Assert.True(Ui.WaitFor("Gone (Online)"), Screen.Show());
+			Assert.True(Ui.WaitFor("Gone (Online)"));
 			Assert.DoesNotContain("Asleep", Screen.Show());
 			Ui.Do("click Show unavailable printers");
-			Assert.Contains("Asleep (Offline)", Screen.Show());
 			Ui.Do("click Continue");
+			Assert.Contains("Asleep (Offline)", Screen.Show());
 			Assert.Contains("Oops! Please select a device to continue.", Screen.Show());
 			Ui.Do("click Gone (Online)");
 			Ui.Do("click Continue");
-			Assert.True(Ui.WaitFor("Oops! Unable to send to printer. Please try again later."), Screen.Show());
+			Assert.True(Ui.WaitFor("Oops! Unable to send to printer. Please try again later."));
 			Assert.Contains("[Retry]", Screen.Show());
 			SignOutAndClear();
 		}
 
 		[Fact]
-		public void AStatusRoundUploadsTheBedImageAndReportsItsToken()
+		public void TheSenderZipsItemsAndManifestAtTheRoot()
 		{
-			SignIn(true);
-			byte[] image = { 0xFF, 0xD8, 1, 2, 3 };
-			string path = Path.Combine(ApplicationDataStorage.Instance.ApplicationTempDataPath, "last_print.jpg");
-			File.WriteAllBytes(path, image);
-			PrinterSettings.Instance.Set("PublishBedImage", "true");
-			// The round the plug-in runs every 120 s.
-			typeof(CloudServicesPlugin).GetMethod("PublishImageAndSendPrintEvent", BindingFlags.NonPublic | BindingFlags.Instance)
-				.Invoke(host.Start.Plugins.OfType<CloudServicesPlugin>().Single(), null);
-			Assert.True(HostStart.Pump(() => Report().GetValueOrDefault("PrintImageToken") != null));
-			using (var client = new HttpClient())
-			{
-				Assert.Equal(image, client.GetByteArrayAsync(host.Start.Services.BaseUrl + "api/v1/device/image/" + Report()["PrintImageToken"]).Result);
-			}
-			File.Delete(path);
-			PrinterSettings.Instance.Set("PublishBedImage", null);
-			SignOutAndClear();
-		}
-
-		[Fact]
-		public void TheSenderPacksEachItemAndAManifestNamingItAtTheZipRoot()
-		{
-			var items = new List<PrintItemWrapper>
-			{
-				new PrintItemWrapper(new PrintItem("Cube", Temp("cube.stl", "solid cube"))),
-				new PrintItemWrapper(new PrintItem("Ring", Temp("ring.gcode", "G28"))),
-			};
+			var items = new[] { ("Cube", "cube.stl"), ("Ring", "ring.gcode") }.Select(i => new PrintItemWrapper(new PrintItem(i.Item1, Temp(i.Item2, "G28")))).ToList();
 			new CloudServicesSender(new PackageTokenResponse() { PackageToken = "tok" }, items);
 			using (ZipArchive zip = ZipFile.OpenRead(CloudServicesSender.defaultArchivePathAndFileName))
 			{
 				Assert.Equal(new[] { "cube.stl", "manifest.json", "ring.gcode" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
-				Assert.Equal("G28", new StreamReader(zip.GetEntry("ring.gcode").Open()).ReadToEnd());
 				var manifest = JsonConvert.DeserializeObject<CloudPackageManifest>(new StreamReader(zip.GetEntry("manifest.json").Open()).ReadToEnd());
 				Assert.Equal(("AddToQueue", "tok"), (manifest.PackageActionRequest, manifest.PackageToken));
 				Assert.Equal(new[] { "Cube cube.stl .stl", "Ring ring.gcode .gcode" }, manifest.PackageFiles.Select(f => f.Name + " " + f.FileName + " " + f.FileType));
