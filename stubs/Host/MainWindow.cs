@@ -40,6 +40,8 @@ namespace ZenbeLio.MatterControl
 			PrinterConnectionAndCommunication.Instance.CommunicationStateChanged.RegisterEvent((s, e) => UiThread.RunOnIdle(Build), ref unregisterEvents);
 			PrinterConnectionAndCommunication.Instance.FirmwareVersionRead.RegisterEvent((s, e) => UiThread.RunOnIdle(Build), ref unregisterEvents);
 			QueueData.Instance.ItemsChanged.RegisterEvent((s, e) => UiThread.RunOnIdle(Build), ref unregisterEvents);
+			// The library root is made anew (its providers reload) when the socket channel says it changed.
+			LibraryProviderSelector.LibraryRootNotice.RegisterEvent((s, e) => UiThread.RunOnIdle(() => { if (currentProvider == null) BuildLibrary(); }), ref unregisterEvents);
 		}
 
 		private event EventHandler unregisterEvents;

@@ -175,7 +175,7 @@ namespace ZenbeLio.Services
 					["BytesAllowed"] = bytesAllowed,
 					["FileCount"] = items.Values.Count(i => i.Owner == account && i.File != null),
 				};
-				return SendJson(call, answer) + " (" + collection.Name + ")";
+				return SendJson(call, answer) + " (" + collection.Name + ", key " + collection.Key + ")";
 			}
 		}
 
@@ -397,7 +397,7 @@ namespace ZenbeLio.Services
 				{
 					NotifyCollection(account, collection);
 				}
-				return SendJson(call, Success("DigitalItemKey", item.Key, "FileKey", item.FileKey)) + " (" + item.Name + ", " + data.Length + " bytes)";
+				return SendJson(call, Success("DigitalItemKey", item.Key, "FileKey", item.FileKey)) + " (" + item.Name + ", " + data.Length + " bytes, item key " + item.Key + ")";
 			}
 		}
 
