@@ -55,6 +55,13 @@ namespace ZenbeLio.Tests
 			Assert.True(Ui.WaitFor("(sign in)"));
 		}
 
+		// Posts until a client on the channel took it (Sent > 0); once only, as Pump asks its condition again.
+		private bool SendOnce(string path, object values)
+		{
+			bool sent = false;
+			return HostStart.Pump(() => sent = sent || (int?)Post(path, values)["Sent"] > 0, 20);
+		}
+
 		private static bool StateBecomes(States state)
 		{
 			return HostStart.Pump(() => PrinterConnectionAndCommunication.Instance.CommunicationState == state, 20);
@@ -68,9 +75,8 @@ namespace ZenbeLio.Tests
 			File.WriteAllText(part, "solid cube\nendsolid cube\n");
 			QueueData.Instance.AddItem(new PrintItemWrapper(new PrintItem("socket-cube", part)));
 
-			// Sent is 1 once the client's device channel is confirmed.
-			Func<string, bool> send = action => (string)Post("test/device-event", new { DeviceToken = device, EventType = "PrintAction", EventDescription = action })["Sent"] == "1";
-			Assert.True(HostStart.Pump(() => send("StartPrint"), 20));
+			Func<string, bool> send = action => SendOnce("test/device-event", new { DeviceToken = device, EventType = "PrintAction", EventDescription = action });
+			Assert.True(send("StartPrint"));
 			Assert.True(StateBecomes(States.Printing));
 			Assert.True(Ui.WaitFor("Printer state: Printing socket-cube"));
 			Assert.True(send("PausePrint") && StateBecomes(States.Paused));
@@ -88,7 +94,7 @@ namespace ZenbeLio.Tests
 			File.WriteAllText(Path.Combine(folder, "sent-b.gcode"), "G28\n");
 			var paths = new[] { Path.Combine(folder, "sent-a.stl"), Path.Combine(folder, "sent-b.gcode") };
 
-			Assert.True(HostStart.Pump(() => (string)Post("test/file-transfer", new { Paths = paths, DeviceToken = device })["Sent"] == "1", 20));
+			Assert.True(SendOnce("test/file-transfer", new { Paths = paths, DeviceToken = device }));
 			Assert.True(HostStart.Pump(() => QueueData.Instance.Count == 2, 20));
 			Assert.Equal(new[] { "sent-a", "sent-b" }, QueueData.Instance.Items.Select(i => i.Name).OrderBy(n => n));
 			Assert.True(Ui.WaitFor("sent-b ("));
