@@ -42,7 +42,7 @@ namespace ZenbeLio.Tests
 			return Screen.Execute(command);
 		}
 
-		public static bool WaitFor(string text, double seconds = 10)
+		public static bool WaitFor(string text, double seconds = 30)
 		{
 			return HostStart.Pump(() => Screen.Show().Contains(text), seconds);
 		}

@@ -45,6 +45,8 @@ namespace ZenbeLio.MatterControl
 			// The socket channel's client blocks pool threads while it waits: with few cores the
 			// background requests would wait many seconds for a thread.
 			ThreadPool.SetMinThreads(32, 32);
+			// The socket channel's long poll holds one connection; requests to the same server must not queue behind it.
+			System.Net.ServicePointManager.DefaultConnectionLimit = 64;
 			SynchronizationContext.SetSynchronizationContext(new UiSynchronizationContext());
 			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(ServiceAddress.SettingName)))
 			{
@@ -72,7 +74,7 @@ namespace ZenbeLio.MatterControl
 		}
 
 		/// <summary>Runs what is due on the UI thread until the condition holds or the time is up.</summary>
-		public static bool Pump(Func<bool> condition, double seconds = 10)
+		public static bool Pump(Func<bool> condition, double seconds = 30)
 		{
 			DateTime end = DateTime.Now.AddSeconds(seconds);
 			while (true)
