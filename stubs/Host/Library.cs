@@ -192,6 +192,18 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 		{
 		}
 
+		public bool IsAncestorOf(LibraryProvider provider)
+		{
+			for (; provider != null; provider = provider.ParentLibraryProvider)
+			{
+				if (provider.ParentLibraryProvider == this)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
 		public void OnDataReloaded(EventArgs eventArgs)
 		{
 			DataReloaded?.Invoke(this, eventArgs);

@@ -19,6 +19,7 @@ namespace ZenbeLio.MatterControl
 	{
 		private List<LibraryProviderPlugin> libraryPlugins;
 		private readonly FlowLayoutWidget libraryView = new FlowLayoutWidget(FlowDirection.TopToBottom) { Name = "Library" };
+		private readonly TextEditWidget nameField = new TextEditWidget() { Name = "Name" };
 		private LibraryProvider currentProvider;
 		private List<LibraryProvider> rootProviders = new List<LibraryProvider>();
 
@@ -154,6 +155,10 @@ namespace ZenbeLio.MatterControl
 			if (currentProvider != null && currentProvider != provider && !rootProviders.Contains(currentProvider))
 			{
 				currentProvider.DataReloaded -= ProviderDataReloaded;
+				if (!currentProvider.IsAncestorOf(provider))
+				{
+					currentProvider.Dispose();
+				}
 			}
 			currentProvider = provider;
 			if (provider != null)
@@ -191,7 +196,7 @@ namespace ZenbeLio.MatterControl
 			var tools = new FlowLayoutWidget();
 			tools.AddChild(MakeButton("Up", () => SetCurrentProvider(provider.ParentLibraryProvider)));
 			tools.AddChild(MakeButton("Add File to Library", () => OpenFile(path => provider.AddItem(new PrintItemWrapper(new PrintItem(Path.GetFileNameWithoutExtension(path), path))))));
-			var nameField = new TextEditWidget() { Name = "Name" };
+			nameField.Parent?.RemoveChild(nameField);
 			tools.AddChild(nameField);
 			tools.AddChild(MakeButton("New Folder", () => provider.AddCollectionToLibrary(nameField.Text)));
 			var searchField = new TextEditWidget(provider.KeywordFilter ?? "") { Name = "Search" };

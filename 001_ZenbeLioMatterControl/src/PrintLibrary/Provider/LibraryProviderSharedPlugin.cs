@@ -72,6 +72,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			}
 
 			cloudLibraryProvider.DataReloaded -= new EventHandler(CloudLibraryProvider_DataReloaded);
+			cloudLibraryProvider.Dispose();
 		}
 
 		public override string ProviderKey
