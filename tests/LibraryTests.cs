@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 using ZenbeLio.MatterControl;
@@ -12,8 +14,11 @@ namespace ZenbeLio.Tests
 	[Collection("Host")]
 	public class LibraryTests
 	{
+		private readonly HostFixture host;
+
 		public LibraryTests(HostFixture host)
 		{
+			this.host = host;
 		}
 
 		private static string SignUpAndIn(string name = null)
@@ -173,6 +178,40 @@ namespace ZenbeLio.Tests
 			Ui.Do("click Done");
 			Assert.True(Ui.WaitFor("Library: Purchased"), Screen.Show());
 			SignOut();
+		}
+
+		[Fact]
+		public void PurchasedShowsOnlyWhenItHoldsWhatTheStoreSold()
+		{
+			string name = SignUpAndIn();
+			OpenCloudLibrary();
+			AddFile("widget", "G1 X4");
+			Assert.DoesNotContain("Open Purchased", Screen.Show());
+
+			// The store stand-in sells nothing: test code alone puts the user's item into Purchased.
+			BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+			object server = host.Start.Services;
+			Type type = server.GetType();
+			object account = ((IEnumerable)type.GetField("accounts", flags).GetValue(server)).Cast<object>()
+				.Single(a => (string)a.GetType().GetField("UserName").GetValue(a) == name);
+			object item = ((IDictionary)type.GetField("items", flags).GetValue(server)).Values.Cast<object>()
+				.Single(i => i.GetType().GetField("Owner").GetValue(i) == account);
+			object holding = Activator.CreateInstance(type.GetNestedType("Holding", flags));
+			holding.GetType().GetField("Item").SetValue(holding, item);
+			holding.GetType().GetField("PermissionType").SetValue(holding, "read");
+			object purchased = type.GetMethod("SpecialCollection", flags).Invoke(server, new[] { account, "purchased" });
+			((IList)purchased.GetType().GetField("Items").GetValue(purchased)).Add(holding);
+
+			SignOut();
+			Ui.Do("click (sign in)");
+			Ui.Do("type Enter your username or email address = " + name);
+			Ui.Do("type Enter your password = secret12");
+			Ui.Do("click Login");
+			Assert.True(Ui.WaitFor("[Open Purchased]"), Screen.Show());
+			Ui.Do("click Open Purchased");
+			Assert.True(Ui.WaitFor("item widget"), Screen.Show());
+			SignOut();
+			Assert.DoesNotContain("Purchased", Screen.Show());
 		}
 	}
 }
