@@ -88,7 +88,8 @@ namespace ZenbeLio.Services
 			}
 		}
 
-		private string AddDevicePermission(Call call)
+		// Gives the session's user the device (add-device-permission), or takes it away.
+		private string ChangeDevicePermission(Call call, bool give)
 		{
 			lock (sync)
 			{
@@ -97,21 +98,14 @@ namespace ZenbeLio.Services
 				{
 					return error;
 				}
-				device.Users.Add(account);
-				return SendJson(call, Success());
-			}
-		}
-
-		private string RemoveDevicePermission(Call call)
-		{
-			lock (sync)
-			{
-				string error = FindDevice(call, out Account account, out Device device);
-				if (error != null)
+				if (give)
 				{
-					return error;
+					device.Users.Add(account);
 				}
-				device.Users.Remove(account);
+				else
+				{
+					device.Users.Remove(account);
+				}
 				return SendJson(call, Success());
 			}
 		}

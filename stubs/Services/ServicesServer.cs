@@ -258,9 +258,9 @@ namespace ZenbeLio.Services
 				case "/api/v1/device/get-device-token":
 					return DeviceToken(call);
 				case "/api/v1/device/add-device-permission":
-					return AddDevicePermission(call);
+					return ChangeDevicePermission(call, true);
 				case "/api/v1/device/remove-device-permissions":
-					return RemoveDevicePermission(call);
+					return ChangeDevicePermission(call, false);
 				case "/api/v1/device/update-device-status":
 					return UpdateDeviceStatus(call);
 				case "/api/v1/device/get-image-upload-url":
