@@ -83,6 +83,7 @@ namespace ZenbeLio.Tests
 		{
 			Ui.Do("click Open Cloud Library");
 			Assert.NotNull(Ui.Window("MatterControl: User Account"));
+			Assert.True(Ui.WaitFor("[Open Cloud Library]"), Screen.Show());
 			Ui.CloseAllButMain();
 
 			SignUpAndIn();

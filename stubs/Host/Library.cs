@@ -65,9 +65,75 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 		}
 	}
 
-	public static class LibraryProviderSelector
+	/// <summary>The library's root: the providers of the plug-ins hang below it.</summary>
+	public class LibraryProviderSelector : LibraryProvider
 	{
 		public static RootedObjectEventHandler LibraryRootNotice = new RootedObjectEventHandler();
+
+		public LibraryProviderSelector(Action<LibraryProvider> setCurrentLibraryProvider)
+			: base(null, setCurrentLibraryProvider)
+		{
+			Name = "Library";
+		}
+
+		public override int CollectionCount
+		{
+			get { return 0; }
+		}
+
+		public override int ItemCount
+		{
+			get { return 0; }
+		}
+
+		public override string ProviderKey
+		{
+			get { return "ProviderSelectorKey"; }
+		}
+
+		public override void AddCollectionToLibrary(string collectionName)
+		{
+		}
+
+		public override void AddItem(PrintItemWrapper itemToAdd)
+		{
+		}
+
+		public override PrintItemCollection GetCollectionItem(int collectionIndex)
+		{
+			return null;
+		}
+
+		public override Task<PrintItemWrapper> GetPrintItemWrapperAsync(int itemIndex)
+		{
+			return Task.FromResult<PrintItemWrapper>(null);
+		}
+
+		public override string GetPrintItemName(int itemIndex)
+		{
+			return "";
+		}
+
+		public override LibraryProvider GetProviderForCollection(PrintItemCollection collection)
+		{
+			return null;
+		}
+
+		public override void RemoveCollection(int collectionIndexToRemove)
+		{
+		}
+
+		public override void RemoveItem(int printItemIndexToRemove)
+		{
+		}
+
+		public override void RenameCollection(int collectionIndexToRename, string newName)
+		{
+		}
+
+		public override void RenameItem(int itemIndexToRename, string newName)
+		{
+		}
 	}
 
 	public abstract class LibraryProvider : IDisposable

@@ -21,12 +21,14 @@ namespace ZenbeLio.MatterControl
 		private readonly FlowLayoutWidget libraryView = new FlowLayoutWidget(FlowDirection.TopToBottom) { Name = "Library" };
 		private readonly TextEditWidget nameField = new TextEditWidget() { Name = "Name" };
 		private LibraryProvider currentProvider;
+		private readonly LibraryProviderSelector selector;
 		private List<LibraryProvider> rootProviders = new List<LibraryProvider>();
 
 		public MainWindow(List<LibraryProviderPlugin> libraryPlugins)
 			: base(1024, 768)
 		{
 			this.libraryPlugins = libraryPlugins;
+			selector = new LibraryProviderSelector(SetCurrentProvider);
 			Title = "MatterControl";
 			Instance = this;
 			ApplicationController.Instance.ReloadAllRequested += (s, e) =>
@@ -146,12 +148,13 @@ namespace ZenbeLio.MatterControl
 			LibraryProviderPlugin plugin = libraryPlugins.FirstOrDefault(p => p.ProviderKey == providerKey);
 			if (plugin != null)
 			{
-				SetCurrentProvider(plugin.CreateLibraryProvider(null, SetCurrentProvider));
+				SetCurrentProvider(plugin.CreateLibraryProvider(selector, SetCurrentProvider));
 			}
 		}
 
 		private void SetCurrentProvider(LibraryProvider provider)
 		{
+			provider = provider == selector ? null : provider;
 			if (currentProvider != null && currentProvider != provider && !rootProviders.Contains(currentProvider))
 			{
 				currentProvider.DataReloaded -= ProviderDataReloaded;
@@ -183,7 +186,7 @@ namespace ZenbeLio.MatterControl
 			{
 				libraryView.AddChild(new TextWidget("Library:"));
 				rootProviders.ForEach(p => p.Dispose());
-				rootProviders = libraryPlugins.Where(p => p.ShouldBeShown()).Select(p => p.CreateLibraryProvider(null, SetCurrentProvider)).ToList();
+				rootProviders = libraryPlugins.Where(p => p.ShouldBeShown()).Select(p => p.CreateLibraryProvider(selector, SetCurrentProvider)).ToList();
 				foreach (LibraryProvider rootProvider in rootProviders)
 				{
 					libraryView.AddChild(MakeButton("Open " + rootProvider.Name, () => SetCurrentProvider(rootProvider)));
