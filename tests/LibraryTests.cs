@@ -106,8 +106,10 @@ namespace ZenbeLio.Tests
 			OpenCloudLibrary();
 			Ui.Do("type Name = Bits");
 			Ui.Do("click Rename Parts");
+			Assert.True(Ui.WaitFor("folder Bits"), Screen.Show());
 			Ui.Do("type Name = ball");
 			Ui.Do("click Rename cube");
+			Assert.True(Ui.WaitFor("item ball"), Screen.Show());
 			Directory.GetFiles(Path.Combine(ApplicationDataStorage.Instance.ApplicationLibraryDataPath, "CloudData")).ToList().ForEach(File.Delete);
 			Ui.Do("click Add ball to Queue");
 			Assert.True(HostStart.Pump(() => QueueData.Instance.Items.Count == 1), Screen.Show());

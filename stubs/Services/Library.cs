@@ -303,6 +303,10 @@ namespace ZenbeLio.Services
 					return SendJson(call, Error("43", "Not an item of this user"));
 				}
 				item.Name = call["Name"] ?? item.Name;
+				foreach (Collection holder in collections.Values.Where(c => c.Items.Any(h => h.Item == item)).ToList())
+				{
+					NotifyCollection(holder.Owner, holder);
+				}
 				return SendJson(call, Success());
 			}
 		}
