@@ -33,8 +33,8 @@ namespace ZenbeLio.Services
 		private readonly Dictionary<string, Device> devices = new Dictionary<string, Device>();
 		private readonly Dictionary<string, byte[]> deviceImages = new Dictionary<string, byte[]>();
 
-		// The session's account and the device it names, or an error answer.
-		private string FindDevice(Call call, out Account account, out Device device)
+		// The session's account and the device it names (one the user may use, where asked), or an error answer.
+		private string FindDevice(Call call, out Account account, out Device device, bool permitted = false)
 		{
 			account = SessionAccount(call);
 			device = null;
@@ -46,6 +46,10 @@ namespace ZenbeLio.Services
 			if (token == null || !devices.TryGetValue(token, out device))
 			{
 				return SendJson(call, Error("33", "Unknown device"));
+			}
+			if (permitted && !device.Users.Contains(account))
+			{
+				return SendJson(call, Error("34", "No permission for this device"));
 			}
 			return null;
 		}
@@ -114,14 +118,10 @@ namespace ZenbeLio.Services
 		{
 			lock (sync)
 			{
-				string error = FindDevice(call, out Account account, out Device device);
+				string error = FindDevice(call, out Account account, out Device device, true);
 				if (error != null)
 				{
 					return error;
-				}
-				if (!device.Users.Contains(account))
-				{
-					return SendJson(call, Error("34", "No permission for this device"));
 				}
 				KeepReport(call, device);
 				device.LastStatus = DateTime.UtcNow;
@@ -164,14 +164,10 @@ namespace ZenbeLio.Services
 		{
 			lock (sync)
 			{
-				string error = FindDevice(call, out Account account, out Device device);
+				string error = FindDevice(call, out Account account, out Device device, true);
 				if (error != null)
 				{
 					return error;
-				}
-				if (!device.Users.Contains(account))
-				{
-					return SendJson(call, Error("34", "No permission for this device"));
 				}
 				Dictionary<string, string> r = device.Reported;
 				// The sender and the device share a network when both reach this service from one address.
