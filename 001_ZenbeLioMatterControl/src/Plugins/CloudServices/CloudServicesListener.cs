@@ -118,7 +118,8 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			{
 				if (System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
 				{
-					localIpAddress = IPAddress.Loopback; // only loopback may be a target in this workplace
+					var host = Dns.GetHostEntry(Dns.GetHostName());
+					localIpAddress = host.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork); 
 
 					if (localIpAddress != null)
 					{
@@ -295,7 +296,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 		private void StartTcpListening(int portNumber)
 		{
-			TcpListener tcpListener = new TcpListener(IPAddress.Loopback, portNumber);
+			TcpListener tcpListener = new TcpListener(IPAddress.Any, portNumber);
 			tcpListener.Start();
 			Console.WriteLine("Waiting for a connection on port " + portNumber.ToString() + "...");
 
