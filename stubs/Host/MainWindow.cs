@@ -167,6 +167,8 @@ namespace ZenbeLio.MatterControl
 			if (provider != null)
 			{
 				provider.DataReloaded += ProviderDataReloaded;
+				// the view hands the provider the search its field shows for it
+				provider.KeywordFilter = provider.KeywordFilter ?? "";
 			}
 			BuildLibrary();
 		}
