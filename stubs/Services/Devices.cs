@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ZenbeLio.Services
@@ -30,7 +31,9 @@ namespace ZenbeLio.Services
 		private static readonly string[] deviceFields = { "LocalAddress", "LocalPort", "PublicAddress", "PublicPort", "RelayAddress", "RelayPort", "PublicEncryptionKey",
 			"Status", "Description", "PrintImageToken", "PrintName", "LayerProgress", "LayerTotal", "PrintPercent", "SyncFeatureSet" };
 
+		[JsonProperty]
 		private readonly Dictionary<string, Device> devices = new Dictionary<string, Device>();
+		[JsonProperty]
 		private readonly Dictionary<string, byte[]> deviceImages = new Dictionary<string, byte[]>();
 
 		// The session's account and the device it names (one the user may use, where asked), or an error answer.

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ZenbeLio.Services
@@ -58,11 +59,16 @@ namespace ZenbeLio.Services
 
 		private const long bytesAllowed = 1000000000;
 
+		[JsonProperty]
 		private readonly Dictionary<string, Collection> collections = new Dictionary<string, Collection>();
+		[JsonProperty]
 		private readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
 		private readonly Dictionary<string, PendingUpload> uploads = new Dictionary<string, PendingUpload>();
+		[JsonProperty]
 		private readonly Dictionary<string, byte[]> thumbnails = new Dictionary<string, byte[]>();
+		[JsonProperty]
 		private readonly Dictionary<string, Item> shareCodes = new Dictionary<string, Item>();
+		[JsonProperty]
 		private readonly Dictionary<string, List<Item>> pendingInvites = new Dictionary<string, List<Item>>(StringComparer.OrdinalIgnoreCase);
 
 		// The user's root ("root"), "purchased" or "sharedwithme" collection, made on first use.

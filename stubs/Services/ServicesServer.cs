@@ -1,6 +1,8 @@
 // Stand-in for the web services the parts call (sign-in, store, redemption, permissions, cloud,
-// firmware, socket channel): one small HTTP server on 127.0.0.1 that keeps its state in memory.
-// This file holds the frame: start, stop, routing, JSON and multipart helpers, client tokens.
+// firmware, socket channel): one small HTTP server on 127.0.0.1. Its state (accounts, sessions, client
+// tokens, devices, the library and its files, share codes, invites) is kept across runs in one file,
+// services/state.json in the data folder (ZENBELIO_DATA_DIR): loaded at start, written after each call.
+// This file holds the frame: start, stop, routing, JSON and multipart helpers, client tokens, state file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,10 +17,16 @@ using Newtonsoft.Json.Linq;
 
 namespace ZenbeLio.Services
 {
+	[JsonObject(MemberSerialization.OptIn)]
 	public partial class ServicesServer
 	{
+		private static readonly JsonSerializerSettings stateSettings = new JsonSerializerSettings() { PreserveReferencesHandling = PreserveReferencesHandling.Objects };
 		private HttpListener listener;
 		private readonly object sync = new object();
+		// services/state.json in the data folder, and what was last written to it.
+		private string stateFile;
+		private string savedState;
+		[JsonProperty]
 		private readonly HashSet<string> clientTokens = new HashSet<string>();
 
 		public string BaseUrl { get; private set; }
@@ -40,6 +48,17 @@ namespace ZenbeLio.Services
 				probe.Start();
 				port = ((IPEndPoint)probe.LocalEndpoint).Port;
 				probe.Stop();
+			}
+			string dataFolder = Environment.GetEnvironmentVariable("ZENBELIO_DATA_DIR");
+			if (string.IsNullOrEmpty(dataFolder))
+			{
+				dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenbeLioMatterControl");
+			}
+			server.stateFile = Path.Combine(dataFolder, "services", "state.json");
+			if (File.Exists(server.stateFile))
+			{
+				server.savedState = File.ReadAllText(server.stateFile);
+				JsonConvert.PopulateObject(server.savedState, server, stateSettings);
 			}
 			server.Port = port;
 			server.BaseUrl = "http://127.0.0.1:" + port + "/";
@@ -137,6 +156,22 @@ namespace ZenbeLio.Services
 			if (outcome != null)
 			{
 				WriteLine(string.Format("{0} {1} -> {2}", context.Request.HttpMethod, call.Path, outcome));
+			}
+			SaveState();
+		}
+
+		// Writes the state file where the call changed the state.
+		private void SaveState()
+		{
+			lock (sync)
+			{
+				string state = JsonConvert.SerializeObject(this, stateSettings);
+				if (state != savedState)
+				{
+					Directory.CreateDirectory(Path.GetDirectoryName(stateFile));
+					File.WriteAllText(stateFile, state);
+					savedState = state;
+				}
 			}
 		}
 

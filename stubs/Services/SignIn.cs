@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
+using Newtonsoft.Json;
 
 namespace ZenbeLio.Services
 {
@@ -22,7 +23,9 @@ namespace ZenbeLio.Services
 			public DateTime Issued;
 		}
 
+		[JsonProperty]
 		private readonly List<Account> accounts = new List<Account>();
+		[JsonProperty]
 		private readonly Dictionary<string, Account> sessions = new Dictionary<string, Account>();
 		private readonly Dictionary<string, ResetCode> resetCodes = new Dictionary<string, ResetCode>();
 
