@@ -157,7 +157,11 @@ namespace ZenbeLio.Services
 			{
 				WriteLine(string.Format("{0} {1} -> {2}", context.Request.HttpMethod, call.Path, outcome));
 			}
-			SaveState();
+			// reads and the socket channel change nothing that is kept
+			if (context.Request.HttpMethod != "GET" && !call.Path.StartsWith("/socket.io"))
+			{
+				SaveState();
+			}
 		}
 
 		// Writes the state file where the call changed the state.
