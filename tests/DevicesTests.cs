@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -170,6 +171,29 @@ namespace ZenbeLio.Tests
 			Ui.Do("click Continue");
 			Assert.True(Ui.WaitFor("Oops! Unable to send to printer. Please try again later."));
 			Assert.Contains("[Retry]", Screen.Show());
+			SignOutAndClear();
+		}
+
+		[Fact]
+		public void WithNoClientTokenToBeHadTheDeviceListFailsAndTheDeviceTokenIsAskedAgain()
+		{
+			SignIn(false);
+			Printer printer = Printer.LoadAll().Single(p => p.Name == PrinterName);
+			printer.DeviceToken = null;
+			printer.Commit();
+			// The requests read their service address once: before it is made unreachable for the client token.
+			RuntimeHelpers.RunClassConstructor(typeof(CloudMonitorWebRequestBase).TypeHandle);
+			RuntimeHelpers.RunClassConstructor(typeof(CloudSenderWebRequestBase).TypeHandle);
+			ApplicationSettings.Instance.set("ClientToken", null);
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, "http://127.0.0.1:1/");
+			Ui.Do("click Send");
+			Assert.True(Ui.WaitFor("Sorry! Unable to connect to server."), Screen.Show());
+			Ui.CloseAllButMain();
+			Ui.Do("choose Printer = " + PrinterName);
+			HostStart.Pump(() => false, 1);
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, host.Start.Services.BaseUrl);
+			ActivePrinterProfile.Instance.ActivePrinter = Printer.LoadAll().Single(p => p.Name == PrinterName);
+			Assert.True(HostStart.Pump(() => Report().GetValueOrDefault("Status") != null), Screen.Show());
 			SignOutAndClear();
 		}
 

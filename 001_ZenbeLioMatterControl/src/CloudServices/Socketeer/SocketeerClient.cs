@@ -163,7 +163,7 @@ namespace CloudServices.Socketeer
 					string tempCacheDirectory = Path.GetDirectoryName(Path.GetTempFileName());
 					Directory.CreateDirectory(tempCacheDirectory);
 
-					WebResponse response = WebRequest.Create(apiBaseUrl + string.Format("events/file/{0}/{1}", transferKey, fileName)).GetResponse();
+					using WebResponse response = WebRequest.Create(apiBaseUrl + string.Format("events/file/{0}/{1}", transferKey, fileName)).GetResponse();
 
 					System.Net.Mime.ContentDisposition contentDisposition = new System.Net.Mime.ContentDisposition(response.Headers["Content-Disposition"]);
 					string unquotedName = Path.GetFileName(contentDisposition.FileName.Replace("\"", ""));

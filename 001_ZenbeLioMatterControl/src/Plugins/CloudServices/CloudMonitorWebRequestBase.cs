@@ -33,6 +33,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			{
 				var gettingToken = new ClientTokenRequest();
 				gettingToken.RequestSucceeded += onRequestSucceeded;
+				gettingToken.RequestFailed += (s, e) => { ProcessErrorResponse(e.ResponseValues); OnRequestFailed(e.ResponseValues); OnRequestComplete(); };
 				gettingToken.Request();
 			}
 			else

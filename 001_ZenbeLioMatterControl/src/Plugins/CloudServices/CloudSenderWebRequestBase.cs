@@ -28,6 +28,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			{
 				ClientTokenRequest tokenReqeust = new ClientTokenRequest();
 				tokenReqeust.RequestSucceeded += onRequestSucceeded;
+				tokenReqeust.RequestFailed += (s, e) => { ProcessErrorResponse(e.ResponseValues); OnRequestFailed(e.ResponseValues); OnRequestComplete(); };
 				tokenReqeust.Request();
 			}
 			else

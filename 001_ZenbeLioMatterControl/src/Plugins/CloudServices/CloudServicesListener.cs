@@ -350,7 +350,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 				{
 					Console.WriteLine("File received: {0}".FormatWith(filePath));
 
-					ZipArchive selectedCMP = new ZipArchive(System.IO.File.OpenRead(filePath), ZipArchiveMode.Read, false, Encoding.UTF8);
+					using ZipArchive selectedCMP = new ZipArchive(System.IO.File.OpenRead(filePath), ZipArchiveMode.Read, false, Encoding.UTF8);
 
 					string extractPackagePath = Path.Combine(ApplicationDataStorage.Instance.ApplicationTempDataPath, "package-extract");
 					string sourcePackagePath = Path.Combine(ApplicationDataStorage.Instance.ApplicationTempDataPath, "package-extract");

@@ -283,6 +283,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 			tokenRequest = new CloudMonitorDeviceTokenRequest(printer);
 			tokenRequest.RequestSucceeded += request_DeviceRequestSucceeded;
+			tokenRequest.RequestFailed += (s, e) => deviceTokenRequested = false;
 			tokenRequest.Request();
 		}
 
@@ -334,6 +335,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			else if (socketeer != null)
 			{
 				socketeer.Close();
+				socketeer = null;
 			}
 		}
 

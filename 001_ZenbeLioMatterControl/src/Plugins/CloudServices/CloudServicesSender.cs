@@ -67,6 +67,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         private string response = String.Empty;
         private Thread sendPackageThread;
         private string transferFilePath;
+        private Exception fileSendError;
 
         /// <summary>
         /// The archive is built synchronously during construction. File errors come from the
@@ -142,6 +143,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
             receiveDone.Reset();
 
             transferFilePath = fileName;
+            fileSendError = null;
 
             try
             {
@@ -153,9 +155,9 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
                 Console.WriteLine("Connecting to {0}".FormatWith(ipAddress.ToString()));
 
                 Socket client;
-                // The socket family has to match the endpoint. Here only Teredo addresses get an
-                // IPv6 socket; every other address uses IPv4.
-                if (ipAddress.IsIPv6Teredo)
+                // The socket family has to match the endpoint: IPv6 addresses get an IPv6 socket,
+                // every other address uses IPv4.
+                if (ipAddress.AddressFamily == AddressFamily.InterNetworkV6)
                 {
                     // Create TCP/IP socket
                     client = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
@@ -180,6 +182,10 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
                 // FileSendCallback closes the socket and then sets this event, so Finished is
                 // raised only after the socket is closed.
                 fileSendDone.WaitOne();
+                if (fileSendError != null)
+                {
+                    throw fileSendError;
+                }
 
                 if (SendPackageFinished != null)
                 {
@@ -288,7 +294,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
             Console.WriteLine("Transfering File...{0}".FormatWith(transferFilePath));
             if (transferFilePath != null)
             {
-                var fileStream = new FileStream(transferFilePath, FileMode.Open, FileAccess.Read);
+                using var fileStream = new FileStream(transferFilePath, FileMode.Open, FileAccess.Read);
                 // The raw file bytes are sent with no length prefix or end marker. The receiver
                 // sees the end of the archive when FileSendCallback closes the socket.
                 client.BeginSendFile(transferFilePath, FileSendCallback, client);
@@ -300,6 +306,14 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         {
             Console.WriteLine("Completing file transfer...");
             Socket client = (Socket)ar.AsyncState;
+            try
+            {
+                client.EndSendFile(ar);
+            }
+            catch (Exception e)
+            {
+                fileSendError = e;
+            }
             client.Close();
             fileSendDone.Set();
         }

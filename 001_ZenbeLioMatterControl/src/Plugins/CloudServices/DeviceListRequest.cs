@@ -96,6 +96,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 		public override void ProcessErrorResponse(JsonResponseDictionary responseValues)
 		{
 			string errorMessage = deviceListResponseValues != null ? deviceListResponseValues.ErrorMessage : null;
+			errorCode = deviceListResponseValues != null ? deviceListResponseValues.ErrorCode : null;
 
 			if (errorMessage != null)
 			{
