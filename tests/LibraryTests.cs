@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 using ZenbeLio.MatterControl;
 using ZenbeLio.MatterControl.DataStorage;
+using ZenbeLio.MatterControl.PrintLibrary.Provider;
 using ZenbeLio.MatterControl.PrintQueue;
 
 namespace ZenbeLio.Tests
@@ -89,6 +90,7 @@ namespace ZenbeLio.Tests
 			SignUpAndIn();
 			OpenCloudLibrary();
 			AddFile("cube", "G1 X1");
+			AddFile("wheel", "G1 X5");
 			Assert.True(Ui.WaitFor("/api/1/client/thumbnail/"), Screen.Show());
 			Ui.Do("type Name = Parts");
 			Ui.Do("click New Folder");
@@ -102,6 +104,11 @@ namespace ZenbeLio.Tests
 			Ui.Do("enter Search");
 			Assert.True(HostStart.Pump(() => !Screen.Show().Contains("folder Parts")), Screen.Show());
 			Assert.Contains("item cube", Screen.Show());
+			Ui.Do("type Search = whe");
+			Ui.Do("enter Search");
+			Assert.True(HostStart.Pump(() => !Screen.Show().Contains("item cube")), Screen.Show());
+			Ui.Do("click Remove wheel");
+			Assert.True(HostStart.Pump(() => !Screen.Show().Contains("item wheel")), Screen.Show());
 
 			OpenCloudLibrary();
 			Ui.Do("type Name = Bits");
@@ -168,11 +175,15 @@ namespace ZenbeLio.Tests
 			SignUpAndIn();
 			Assert.DoesNotContain("Shared with Me", Screen.Show());
 			Ui.Do("click Enter Share Code");
+			ApplicationSettings.Instance.set("ClientToken", null);
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, "http://127.0.0.1:1/");
+			Ui.Do("type = " + code);
+			Ui.Do("click Continue");
+			Assert.True(Ui.WaitFor("Sorry! Unable to connect to server."), Screen.Show());
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, host.Start.Services.BaseUrl);
 			Ui.Do("type = WRONG1");
 			Ui.Do("click Continue");
 			Assert.True(Ui.WaitFor("Oops! Invalid code."), Screen.Show());
-			Ui.CloseAllButMain();
-			Ui.Do("click Enter Share Code");
 			Ui.Do("type = " + code);
 			Ui.Do("click Continue");
 			Assert.True(Ui.WaitFor("Your code has been redeemed."), Screen.Show());
@@ -181,6 +192,28 @@ namespace ZenbeLio.Tests
 			Ui.Do("click Done");
 			Assert.True(Ui.WaitFor("Library: Purchased"), Screen.Show());
 			SignOut();
+		}
+
+		[Fact]
+		public void AnUploadIsReportedFailedWhenTheServerRefusesItOrNoClientTokenComes()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "refused.gcode");
+			File.WriteAllText(path, "G1 X6");
+			string Upload()
+			{
+				string outcome = null;
+				var upload = new LibraryFileUpload(path, host.Start.Services.BaseUrl + "no/such/upload", new string[0]);
+				upload.RequestSucceeded += (s, e) => outcome = "succeeded";
+				upload.RequestFailed += (s, e) => outcome = "failed";
+				upload.Request();
+				HostStart.Pump(() => outcome != null, 5);
+				return outcome;
+			}
+			Assert.Equal("failed", Upload());
+			ApplicationSettings.Instance.set("ClientToken", null);
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, "http://127.0.0.1:1/");
+			Assert.Equal("failed", Upload());
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, host.Start.Services.BaseUrl);
 		}
 
 		[Fact]

@@ -62,7 +62,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 		}
 
 		public string ErrorCode {
-			get { return shareCodeResponseValues.ErrorCode; }
+			get { return shareCodeResponseValues != null ? shareCodeResponseValues.ErrorCode : errorCode; }
 		}
 
 		protected override void ProcessResponse (object sender, RunWorkerCompletedEventArgs e)

@@ -131,7 +131,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			headerContainer.AddChild(headerMessage);
 
 			FlowLayoutWidget itemCountContainer = new FlowLayoutWidget(FlowDirection.LeftToRight);
-			headerContainer.HAnchor = HAnchor.ParentLeftRight;
+			itemCountContainer.HAnchor = HAnchor.ParentLeftRight;
 			TextWidget itemCountMessage = new TextWidget(string.Format("{0} item(s) selected", 1), textColor: ActiveTheme.Instance.PrimaryTextColor)
 			{
 				VAnchor = VAnchor.ParentCenter,
@@ -421,6 +421,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			cancelButton.Visible = true;
 			doneButton.Visible = false;
 			processingMessage.Text = "Please wait. Sending invite...".Localize();
+			processingMessage.Visible = true;
 
 			inviteRequest = new CloudShareInviteRequest(digitalItemKey, emailInput.Text);
 			this.inviteRequest.RequestSucceeded += new EventHandler(request_InviteRequestSucceeded);

@@ -12,12 +12,12 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         public ShareInviteResponse packageTokenResponse;
 
         /// <summary>
-        /// Valid only after ProcessResponse has set packageTokenResponse; before that, reading it
-        /// throws.
+        /// The server's code once ProcessResponse has set packageTokenResponse; before that (the
+        /// client token request failed), the code of that failure.
         /// </summary>
         public string ErrorCode
         {
-            get { return packageTokenResponse.ErrorCode; }
+            get { return packageTokenResponse != null ? packageTokenResponse.ErrorCode : errorCode; }
         }
 
         public CloudShareInviteRequest(string digitalItemKey, string emailAddress)
@@ -93,7 +93,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
             {
                 case "success":
 
-                    ProcessSuccessResponse(new JsonResponseDictionary());
+                    ProcessSuccessResponse(JsonConvert.DeserializeObject<JsonResponseDictionary>(SerializeObject(packageTokenResponse)));
                     OnRequestSuceeded();
 
                     break;

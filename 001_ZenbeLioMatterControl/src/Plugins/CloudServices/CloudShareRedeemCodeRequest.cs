@@ -23,12 +23,12 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         public RedeemCodeResponse packageTokenResponse;
 
         /// <summary>
-        /// Valid only once ProcessResponse has set packageTokenResponse; before that, reading it
-        /// throws.
+        /// The server's code once ProcessResponse has set packageTokenResponse; before that (the
+        /// client token request failed), the code of that failure.
         /// </summary>
         public string ErrorCode
         {
-            get { return packageTokenResponse.ErrorCode; }
+            get { return packageTokenResponse != null ? packageTokenResponse.ErrorCode : errorCode; }
         }
 
         public CloudShareRedeemCodeRequest(string shareCode)
@@ -103,7 +103,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
             {
                 case "success":
 
-                    ProcessSuccessResponse(new JsonResponseDictionary());
+                    ProcessSuccessResponse(JsonConvert.DeserializeObject<JsonResponseDictionary>(SerializeObject(packageTokenResponse)));
                     OnRequestSuceeded();
 
                     break;

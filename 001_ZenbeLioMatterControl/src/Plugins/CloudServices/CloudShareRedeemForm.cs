@@ -347,6 +347,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			doneButton.Visible = false;
 
 			processingMessage.Text = "Please wait. Redeeming code...".Localize();
+			processingMessage.Visible = true;
 
 			redeemRequest = new CloudShareRedeemCodeRequest (codeInput.Text);
 			redeemRequest.RequestSucceeded += request_InviteRequestSucceeded;
@@ -372,7 +373,8 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 					{
 						processingMessage.Text = LocalizedString.Localize("Sorry! Unable to connect to server. Please try again later.");
 
-						continueButton.Visible = false;
+						shareResultsContainer.Visible = true;
+						continueButton.Visible = true;
 						cancelButton.Visible = true;
 					});
 			}
@@ -402,7 +404,8 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 					processingMessage.Visible = true;
 
-					continueButton.Visible = false;
+					shareResultsContainer.Visible = true;
+					continueButton.Visible = true;
 					cancelButton.Visible = true;
 					doneButton.Visible = false;
 				});

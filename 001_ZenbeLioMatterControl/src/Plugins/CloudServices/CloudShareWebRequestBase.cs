@@ -27,6 +27,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			if (clientToken == null) {
 				WebRequestBase request = new ClientTokenRequest();
 				request.RequestSucceeded += onRequestSucceeded;
+				request.RequestFailed += (s, e) => { ProcessErrorResponse(e.ResponseValues); OnRequestFailed(e.ResponseValues); OnRequestComplete(); };
 				request.Request ();
 			} else {
 				onClientTokenReady ();

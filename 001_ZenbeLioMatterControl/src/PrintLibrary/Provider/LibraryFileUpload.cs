@@ -35,6 +35,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			{
 				ClientTokenRequest clientTokenRequest = new ClientTokenRequest();
 				clientTokenRequest.RequestSucceeded += OnClientTokenRequestSucceeded;
+				clientTokenRequest.RequestFailed += (s, e) => this.OnRequestFailed(e.ResponseValues);
 				clientTokenRequest.Request();
 			}
 			else
@@ -97,7 +98,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			wr.KeepAlive = true;
 			wr.Credentials = System.Net.CredentialCache.DefaultCredentials;
 
-			Stream rs = wr.GetRequestStream();
+			using Stream rs = wr.GetRequestStream();
 
 			string template = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}";
 			foreach (string key in nvc.Keys)
@@ -115,7 +116,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
 			rs.Write(headerbytes, 0, headerbytes.Length);
 
-			FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
+			using FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
 
 			long fileSize = fileStream.Length;
 
@@ -152,7 +153,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			{
 				wresp = wr.GetResponse();
 				Stream stream2 = wresp.GetResponseStream();
-				StreamReader reader2 = new StreamReader(stream2);
+				using StreamReader reader2 = new StreamReader(stream2);
 				return reader2.ReadToEnd();
 			}
 			catch (Exception)
@@ -168,7 +169,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 				wr = null;
 			}
 
-			return "";
+			return null;
 		}
 	}
 }

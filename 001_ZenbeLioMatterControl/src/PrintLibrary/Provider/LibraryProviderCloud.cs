@@ -57,6 +57,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 		private bool connected;
 		private bool isProtected;
 		private bool ignoreNextKeywordFilter;
+		private bool sendChangedFileRegistered;
 		private event EventHandler unregisterEvents;
 
 		public string CollectionKeyName { get; private set; }
@@ -526,13 +527,13 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 					"ClientToken", ZenbeLio.MatterControl.ApplicationSettings.Instance.Get("ClientToken"),
 					"CollectionName", collectionName,
 					"ParentCollectionKey", libraryData.Key);
-			}
 
-			CollectionReferenceData childCollection = new CollectionReferenceData();
-			childCollection.Name = collectionName;
-			childCollection.Key = LibraryRowItem.LoadingPlaceholderToken;
-			libraryData.ChildCollections.Add(childCollection);
-			OnDataReloaded(null);
+				CollectionReferenceData childCollection = new CollectionReferenceData();
+				childCollection.Name = collectionName;
+				childCollection.Key = LibraryRowItem.LoadingPlaceholderToken;
+				libraryData.ChildCollections.Add(childCollection);
+				OnDataReloaded(null);
+			}
 		}
 
 		public override void AddItem(PrintItemWrapper itemToAdd)
@@ -767,7 +768,11 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 					}
 				}
 
-				PrintItemWrapper.FileHasChanged.RegisterEvent(SendChangedFile, ref unregisterEvents);
+				if (!sendChangedFileRegistered)
+				{
+					PrintItemWrapper.FileHasChanged.RegisterEvent(SendChangedFile, ref unregisterEvents);
+					sendChangedFileRegistered = true;
+				}
 
 				return printItemData;
 			}
@@ -796,7 +801,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			if (!File.Exists(destFilename))
 			{
 				// download the file
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				string downloadToFilename = ApplicationDataStorage.Instance.GetTempFileName(digitalItem.FileExtension);
 
 				const int bufferSize = 64 * 1024;
@@ -889,8 +894,8 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			{
 				try
 				{
-					var client = new HttpClient();
-					Stream stream = await client.GetStreamAsync(uriToLoad);
+					using var client = new HttpClient();
+					using Stream stream = await client.GetStreamAsync(uriToLoad);
 
 					ImageBuffer imageToReturn = new ImageBuffer(10, 10, 32, new BlenderBGRA());
 					ImageIO.LoadImageData(stream, imageToReturn);
@@ -934,7 +939,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 					"DigitalItemKey", ChildPermissions[printItemIndexToRemove].DigitalItem.Key,
 					"CollectionKey", libraryData.Key);
 
-				libraryData.ChildPermissions.RemoveAt(printItemIndexToRemove);
+				ChildPermissions.RemoveAt(printItemIndexToRemove);
 				OnDataReloaded(null);
 			}
 		}
@@ -958,7 +963,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 				// Iterate in reverse & remove
 				foreach (int index in indexes.OrderByDescending(v => v))
 				{
-					libraryData.ChildPermissions.RemoveAt(index);
+					ChildPermissions.RemoveAt(index);
 				}
 
 				OnDataReloaded(null);
