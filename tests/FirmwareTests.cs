@@ -67,6 +67,16 @@ namespace ZenbeLio.Tests
 			Connect("Firmware Version: 2.1.0");
 		}
 
+		[Fact]
+		public void AFileTheProgrammerRefusesIsReportedAsAnError()
+		{
+			File.WriteAllText(customFirmware, "not firmware\n");
+			Ui.Do("choose Printer = Example E1");
+			Change();
+			See("is not an Intel HEX file");
+			Connect("1.0.0 (Update Available)");
+		}
+
 		public void Dispose()
 		{
 			ActivePrinterProfile.Instance.ActivePrinter = null;

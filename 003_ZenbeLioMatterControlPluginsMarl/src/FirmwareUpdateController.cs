@@ -395,7 +395,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 				string message = args.Data;
 				UiThread.RunOnIdle((Action)delegate
 				{
-					instance.OnOutputMessage(new StringEventArgs(message));
+					instance.OnErrorMessage(new StringEventArgs(message));
 
 				});
 			});
