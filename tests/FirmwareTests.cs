@@ -3,6 +3,7 @@ using System.IO;
 using Xunit;
 using ZenbeLio.MatterControl;
 using ZenbeLio.MatterControl.DataStorage;
+using ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin;
 using ZenbeLio.MatterControl.PrinterCommunication;
 
 namespace ZenbeLio.Tests
@@ -74,6 +75,17 @@ namespace ZenbeLio.Tests
 			Ui.Do("choose Printer = Example E1");
 			Change();
 			See("is not an Intel HEX file");
+			Connect("1.0.0 (Update Available)");
+		}
+
+		[Fact]
+		public void AFailedDownloadIsReportedAndNotFlashed()
+		{
+			Ui.Do("choose Printer = Example E1");
+			Connect("1.0.0 (Update Available)");
+			FirmwareUpdateInfo.Instance.Set("CurrentFirmwareUrl", FirmwareUpdateInfo.Instance.Get("CurrentFirmwareUrl") + ".gone");
+			Ui.Do("click UPDATE");
+			See("Oops! Unable to download firmware update.");
 			Connect("1.0.0 (Update Available)");
 		}
 

@@ -84,7 +84,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			updateInitiated = false;
 			if (DownloadIsComplete != null)
 			{
-				DownloadIsComplete.CallEvents(null, null);
+				DownloadIsComplete.CallEvents(null, e);
 			}
 		}
 	}

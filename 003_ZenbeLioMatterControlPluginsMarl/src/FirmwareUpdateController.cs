@@ -180,6 +180,16 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 				unregisterDownloadEvents(this, null);
 			}
 
+			AsyncCompletedEventArgs download = e as AsyncCompletedEventArgs;
+			if (download != null && (download.Error != null || download.Cancelled))
+			{
+				modificationErrorFlag = true;
+				modificationErrorMessage = LocalizedString.Localize("Oops! Unable to download firmware update.");
+				AddOutputMessage(modificationErrorMessage);
+				modificationInProgress = false;
+				return;
+			}
+
 			if (resetBoard()){
 				Console.WriteLine("UpdateStepThreeStartUpdate: Reset board");
 				AddOutputMessage(LocalizedString.Localize("Updating firmware..."));
