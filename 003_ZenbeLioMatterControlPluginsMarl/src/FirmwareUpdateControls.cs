@@ -48,6 +48,13 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 		{
 			get
 			{
+				if (ActivePrinterProfile.Instance.ActivePrinter != null)
+				{
+					backupFirmwareLocation = Path.Combine(
+						updateFirmwareLocation,
+						string.Format("backup_{0}.hex", ActivePrinterProfile.Instance.ActivePrinter.Id)
+					);
+				}
 				return File.Exists(backupFirmwareLocation);
 			}
 		}
