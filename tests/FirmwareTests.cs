@@ -58,7 +58,7 @@ namespace ZenbeLio.Tests
 		{
 			Ui.Do("choose Printer = Example E1 (no port)");
 			Change();
-			See("Update In Progress: Oops! Unable to initialize device.");
+			See("Oops! Unable to initialize device.");
 			Assert.Equal("1.0.0", PrinterConnectionAndCommunication.ReadBoardFirmwareVersion());
 
 			Ui.Do("choose Printer = Example E1");

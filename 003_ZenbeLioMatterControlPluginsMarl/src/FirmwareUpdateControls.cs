@@ -275,7 +275,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			//If there's been some glitch in firmware modification, anywhere along the way, display the problem until the printer is connected again
 			else if (FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorFlag && !PrinterConnectionAndCommunication.Instance.PrinterIsConnected)
 			{
-				firmwareMessage.Text = String.Format("Update In Progress: {0}".Localize(), FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorMessage);
+				firmwareMessage.Text = FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorMessage;
 			}
 			//A finished modification asks for a reconnect until the printer is connected again
 			else if (FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationCompleteFlag && !PrinterConnectionAndCommunication.Instance.PrinterIsConnected)
