@@ -45,6 +45,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 				{
 					WebResponse response = request.GetResponse();
 					downloadSize = (int)response.ContentLength;
+					response.Close();
 				}
 				catch (Exception)
 				{
@@ -82,6 +83,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 		private void DownloadCompleted(object sender, EventArgs e)
 		{
 			updateInitiated = false;
+			((WebClient)sender).Dispose();
 			if (DownloadIsComplete != null)
 			{
 				DownloadIsComplete.CallEvents(null, e);

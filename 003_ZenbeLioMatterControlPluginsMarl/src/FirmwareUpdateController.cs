@@ -424,6 +424,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			firmwareModificationProcess.BeginOutputReadLine();
 			firmwareModificationProcess.BeginErrorReadLine();
 			firmwareModificationProcess.WaitForExit();
+			firmwareModificationProcess.Dispose();
 		}
 		#endregion
 	}
