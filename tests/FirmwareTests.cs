@@ -3,6 +3,7 @@ using System.IO;
 using Xunit;
 using ZenbeLio.MatterControl;
 using ZenbeLio.MatterControl.DataStorage;
+using ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin;
 using ZenbeLio.MatterControl.PrinterCommunication;
 
 namespace ZenbeLio.Tests
@@ -57,7 +58,7 @@ namespace ZenbeLio.Tests
 		{
 			Ui.Do("choose Printer = Example E1 (no port)");
 			Change();
-			See("Update In Progress: Oops! Unable to initialize device.");
+			See("Oops! Unable to initialize device.");
 			Assert.Equal("1.0.0", PrinterConnectionAndCommunication.ReadBoardFirmwareVersion());
 
 			Ui.Do("choose Printer = Example E1");
@@ -65,6 +66,27 @@ namespace ZenbeLio.Tests
 			Ui.Do("click UPDATE");
 			See("Firmware updated successfully. Please reconnect.");
 			Connect("Firmware Version: 2.1.0");
+		}
+
+		[Fact]
+		public void AFileTheProgrammerRefusesIsReportedAsAnError()
+		{
+			File.WriteAllText(customFirmware, "not firmware\n");
+			Ui.Do("choose Printer = Example E1");
+			Change();
+			See("is not an Intel HEX file");
+			Connect("1.0.0 (Update Available)");
+		}
+
+		[Fact]
+		public void AFailedDownloadIsReportedAndNotFlashed()
+		{
+			Ui.Do("choose Printer = Example E1");
+			Connect("1.0.0 (Update Available)");
+			FirmwareUpdateInfo.Instance.Set("CurrentFirmwareUrl", FirmwareUpdateInfo.Instance.Get("CurrentFirmwareUrl") + ".gone");
+			Ui.Do("click UPDATE");
+			See("Oops! Unable to download firmware update.");
+			Connect("1.0.0 (Update Available)");
 		}
 
 		public void Dispose()

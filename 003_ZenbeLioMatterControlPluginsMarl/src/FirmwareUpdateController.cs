@@ -180,6 +180,16 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 				unregisterDownloadEvents(this, null);
 			}
 
+			AsyncCompletedEventArgs download = e as AsyncCompletedEventArgs;
+			if (download != null && (download.Error != null || download.Cancelled))
+			{
+				modificationErrorFlag = true;
+				modificationErrorMessage = LocalizedString.Localize("Oops! Unable to download firmware update.");
+				AddOutputMessage(modificationErrorMessage);
+				modificationInProgress = false;
+				return;
+			}
+
 			if (resetBoard()){
 				Console.WriteLine("UpdateStepThreeStartUpdate: Reset board");
 				AddOutputMessage(LocalizedString.Localize("Updating firmware..."));
@@ -395,7 +405,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 				string message = args.Data;
 				UiThread.RunOnIdle((Action)delegate
 				{
-					instance.OnOutputMessage(new StringEventArgs(message));
+					instance.OnErrorMessage(new StringEventArgs(message));
 
 				});
 			});
@@ -414,6 +424,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			firmwareModificationProcess.BeginOutputReadLine();
 			firmwareModificationProcess.BeginErrorReadLine();
 			firmwareModificationProcess.WaitForExit();
+			firmwareModificationProcess.Dispose();
 		}
 		#endregion
 	}

@@ -48,6 +48,13 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 		{
 			get
 			{
+				if (ActivePrinterProfile.Instance.ActivePrinter != null)
+				{
+					backupFirmwareLocation = Path.Combine(
+						updateFirmwareLocation,
+						string.Format("backup_{0}.hex", ActivePrinterProfile.Instance.ActivePrinter.Id)
+					);
+				}
 				return File.Exists(backupFirmwareLocation);
 			}
 		}
@@ -268,7 +275,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			//If there's been some glitch in firmware modification, anywhere along the way, display the problem until the printer is connected again
 			else if (FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorFlag && !PrinterConnectionAndCommunication.Instance.PrinterIsConnected)
 			{
-				firmwareMessage.Text = String.Format("Update In Progress: {0}".Localize(), FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorMessage);
+				firmwareMessage.Text = FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationErrorMessage;
 			}
 			//A finished modification asks for a reconnect until the printer is connected again
 			else if (FirmwareUpdateInfo.Instance.FirmwareUpdater.ModificationCompleteFlag && !PrinterConnectionAndCommunication.Instance.PrinterIsConnected)
