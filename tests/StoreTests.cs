@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Xunit;
 using ZenbeLio.MatterControl;
 using ZenbeLio.MatterControl.DataStorage;
@@ -68,6 +69,22 @@ namespace ZenbeLio.Tests
 			Ui.Do("click View Designs");
 			Assert.True(HostStart.Pump(() => switched && Ui.Window("MatterControl: Redeem Code") == null));
 			ApplicationController.Instance.SwitchToPurchasedLibraryRequested -= onSwitch;
+			Finish();
+		}
+
+		[Fact]
+		public void RedeemWithNoServerReachableSaysSo()
+		{
+			Ui.Do("click (sign in)");
+			LogIn();
+			// The redemption address is bound once, at first use: bind it to the stand-in first.
+			RuntimeHelpers.RunClassConstructor(typeof(RedemptionWebRequestBase).TypeHandle);
+			ApplicationSettings.Instance.set("ClientToken", null);
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, "http://127.0.0.1:1/");
+			Do("click Redeem Design Code", "type Enter code = ABCD1234EFGH", "enter Enter code");
+			bool said = Ui.WaitFor("! Sorry! Unable to connect");
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, host.Start.Services.BaseUrl);
+			Assert.True(said, Screen.Show());
 			Finish();
 		}
 
