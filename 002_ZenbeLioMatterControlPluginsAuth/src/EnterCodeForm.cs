@@ -106,7 +106,8 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
         protected void SubmitFormEnterKey(object sender, KeyEventArgs keyEvent)
         {
-            if (ValidateForm())
+            // Submit is hidden while a request is in progress; Enter then sends nothing either.
+            if (submitButton.Visible && ValidateForm())
             {
                 UiThread.RunOnIdle(DoSubmitForm);
             }
