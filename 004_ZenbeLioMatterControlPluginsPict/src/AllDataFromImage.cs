@@ -53,8 +53,10 @@ namespace ZenbeLio.MatterControl.Plugins.PictureCreator
 
                     ghostScriptProcess.Start();
                     ghostScriptProcess.WaitForExit();
+                    ghostScriptProcess.Dispose();
 
                     loadedImagesSuccessfully = ImageIO.LoadImageData(fullPngFilePath, originalImage);
+                    File.Delete(fullPngFilePath);
                 }
                 catch
                 {
