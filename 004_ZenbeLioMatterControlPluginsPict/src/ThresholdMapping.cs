@@ -43,8 +43,8 @@ namespace ZenbeLio.MatterControl.Plugins.PictureCreator
 
         public void AdjustThresholds(int start0To255, int end0To255)
         {
-            this.start0To255 = start0To255;
-            this.end0To255 = end0To255;
+            this.start0To255 = Math.Min(start0To255, 254);
+            this.end0To255 = Math.Max(end0To255, start0To255 + 1);
         }
     }
 }
