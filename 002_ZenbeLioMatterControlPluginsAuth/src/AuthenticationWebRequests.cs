@@ -22,7 +22,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			{
 				WebRequestBase clientTokenRequest = new ClientTokenRequest();
 				clientTokenRequest.RequestSucceeded += onRequestSucceeded;
-				clientTokenRequest.RequestFailed += (s, e) => { ProcessErrorResponse(e.ResponseValues); OnRequestFailed(e.ResponseValues); };
+				clientTokenRequest.RequestFailed += (s, e) => { ProcessErrorResponse(e.ResponseValues); OnRequestFailed(e.ResponseValues); OnRequestComplete(); };
 				clientTokenRequest.Request();
 			}
 			else

@@ -28,7 +28,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
             {
                 ClientTokenRequest clientTokenRequest = new ClientTokenRequest();
                 clientTokenRequest.RequestSucceeded += new EventHandler(onRequestSucceeded);
-                clientTokenRequest.RequestFailed += (s, e) => { ProcessErrorResponse(e.ResponseValues); OnRequestFailed(e.ResponseValues); };
+                clientTokenRequest.RequestFailed += (s, e) => { ProcessErrorResponse(e.ResponseValues); OnRequestFailed(e.ResponseValues); OnRequestComplete(); };
                 clientTokenRequest.Request();
             }
             else

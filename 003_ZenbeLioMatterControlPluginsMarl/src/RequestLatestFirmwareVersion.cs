@@ -29,6 +29,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 			{
 				WebRequestBase clientTokenRequest = new ClientTokenRequest();
 				clientTokenRequest.RequestSucceeded += onRequestSucceeded;
+				clientTokenRequest.RequestFailed += (s, e) => { ProcessErrorResponse(e.ResponseValues); OnRequestFailed(e.ResponseValues); OnRequestComplete(); };
 				clientTokenRequest.Request();
 			}
 			else 
