@@ -3,10 +3,12 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Xunit;
 using ZenbeLio.MatterControl;
 using ZenbeLio.MatterControl.DataStorage;
+using ZenbeLio.MatterControl.Plugins.CloudServices;
 using ZenbeLio.MatterControl.PrintLibrary.Provider;
 using ZenbeLio.MatterControl.PrintQueue;
 
@@ -146,6 +148,13 @@ namespace ZenbeLio.Tests
 			Assert.Contains("Sorry, this does not look like a valid email address", Screen.Show());
 			string invited = "lib" + Guid.NewGuid().ToString("N").Substring(0, 8);
 			Ui.Do("type Email address = " + invited + "@example.com");
+			// The requests read their service address once: before it is made unreachable for the client token.
+			RuntimeHelpers.RunClassConstructor(typeof(CloudShareWebRequestBase).TypeHandle);
+			ApplicationSettings.Instance.set("ClientToken", null);
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, "http://127.0.0.1:1/");
+			Ui.Do("click Continue");
+			Assert.True(Ui.WaitFor("Sorry! Unable to connect to server."), Screen.Show());
+			Environment.SetEnvironmentVariable(ServiceAddress.SettingName, host.Start.Services.BaseUrl);
 			Ui.Do("click Continue");
 			Assert.True(Ui.WaitFor("Your invite has been sent!"), Screen.Show());
 			Assert.Matches("^[0-9A-F]{8}$", ShareCode("gear"));

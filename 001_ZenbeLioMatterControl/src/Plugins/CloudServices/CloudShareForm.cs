@@ -377,7 +377,8 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 				UiThread.RunOnIdle(() =>
 				{
 					processingMessage.Text = "Sorry! Unable to connect to server. Please try again later.".Localize();
-					continueButton.Visible = false;
+					deviceListContainer.Visible = true;
+					continueButton.Visible = true;
 				});
 			}
 		}
@@ -406,7 +407,8 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 				}
 
 				processingMessage.Visible = true;
-				continueButton.Visible = false;
+				deviceListContainer.Visible = true;
+				continueButton.Visible = true;
 
 				cancelButton.Visible = true;
 				doneButton.Visible = false;
@@ -447,7 +449,8 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 				UiThread.RunOnIdle(() =>
 				{
 					processingMessage.Text = "Sorry! Unable to connect to server. Please try again later.".Localize();
-					continueButton.Visible = false;
+					deviceListContainer.Visible = true;
+					continueButton.Visible = true;
 					cancelButton.Visible = true;
 				});
 			}
@@ -477,7 +480,8 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 				}
 
 				processingMessage.Visible = true;
-				continueButton.Visible = false;
+				deviceListContainer.Visible = true;
+				continueButton.Visible = true;
 
 				cancelButton.Visible = true;
 				doneButton.Visible = false;
