@@ -12,18 +12,18 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
         public AnchoredDropDownList(string noSelectionString, Direction direction = Direction.Down, double maxHeight = 0)
             : base(noSelectionString, whiteTransparent, whiteSemiTransparent, direction, maxHeight)
         {
-            HAnchor = Agg.UI.HAnchor.ParentLeftRight;
+            HAnchor = HAnchor.ParentLeftRight;
             TextColor = ActiveTheme.Instance.PrimaryTextColor;
             MenuItemsBorderWidth = 1;
-            MenuItemsBackgroundColor = Agg.RGBA_Bytes.White;
+            MenuItemsBackgroundColor = RGBA_Bytes.White;
             MenuItemsBorderColor = ActiveTheme.Instance.SecondaryTextColor;
-            MenuItemsPadding = new Agg.BorderDouble(10, 4, 4, 4);
+            MenuItemsPadding = new BorderDouble(10, 4, 4, 4);
             MenuItemsBackgroundHoverColor = ActiveTheme.Instance.PrimaryAccentColor;
             MenuItemsTextHoverColor = ActiveTheme.Instance.PrimaryTextColor;
             BorderWidth = 1;
             BorderColor = ActiveTheme.Instance.SecondaryTextColor;
             HoverColor = whiteSemiTransparent;
-            BackgroundColor = new RGBA_Bytes(255, 255, 255, 0);
+            BackgroundColor = whiteTransparent;
         }
     }
 }

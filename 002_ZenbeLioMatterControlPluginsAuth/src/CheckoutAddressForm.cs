@@ -110,7 +110,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			fullnameField.HAnchor = HAnchor.ParentLeftRight;
 			fullnameFieldHolder.AddChild(fullnameField);
 			fullnameFieldHolder.AddChild(new GuiWidget(5, 1, SizeLimitsToSet.None));
-			fullnameFieldHolder.AddChild(new MatterControl.CustomWidgets.HorizontalSpacer());
+			fullnameFieldHolder.AddChild(new HorizontalSpacer());
 
 			fullnameContainer.AddChild(fullnameFieldHolder);
 

@@ -171,10 +171,10 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			emailAddressField.Width = 260;
 			formContainer.AddChild(emailAddressField);
 
-			var username = AuthenticationData.Instance.get("ActiveSessionEmail");
-			if (username != null)
+			var activeSessionEmail = AuthenticationData.Instance.get("ActiveSessionEmail");
+			if (activeSessionEmail != null)
 			{
-				emailAddressField.Text = username;
+				emailAddressField.Text = activeSessionEmail;
 			}
 
 			emailErrorMessage = ErrorMessageGenerator();

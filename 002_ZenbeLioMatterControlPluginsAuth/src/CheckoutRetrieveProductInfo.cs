@@ -140,7 +140,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			}
 			else
 			{
-				System.Console.WriteLine(string.Format("Request Failed: Unknown Reason"));
+				System.Console.WriteLine("Request Failed: Unknown Reason");
 			}
 		}
 

@@ -64,15 +64,15 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 		{
 			string returnValue;
 
-			double temp = Convert.ToDouble(value);
+			double amountInCents = Convert.ToDouble(value);
 
 			if (showCurrency)
 			{
-				returnValue = (temp / 100).ToString("$ #0.00");
+				returnValue = (amountInCents / 100).ToString("$ #0.00");
 			}
 			else
 			{
-				returnValue = (temp / 100).ToString("#0.00");
+				returnValue = (amountInCents / 100).ToString("#0.00");
 			}
 
 			return returnValue;
@@ -110,20 +110,20 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			int discountTotal = 0;
 			foreach (DiscountDataResponse discount in parentCheckoutWindow.discountDisplayData)
 			{
-				int tempDiscount = 0;
-				int DiscountAmount = int.Parse(discount.DiscountAmount);
-				double DiscountRate = double.Parse(discount.DiscountRate);
+				int itemDiscount = 0;
+				int discountAmount = int.Parse(discount.DiscountAmount);
+				double discountRate = double.Parse(discount.DiscountRate);
 
-				if (DiscountAmount > 0)
+				if (discountAmount > 0)
 				{
-					tempDiscount = DiscountAmount;
+					itemDiscount = discountAmount;
 				}
 				else
 				{
-					tempDiscount = (int)(((double)estimatedProductTotal) * (DiscountRate / 10000.0));
+					itemDiscount = (int)(estimatedProductTotal * (discountRate / 10000.0));
 				}
 
-				discountTotal = discountTotal - tempDiscount;
+				discountTotal = discountTotal - itemDiscount;
 			}
 
 			//Ensure the discount will not cause the order total to go below 0
@@ -161,8 +161,6 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 		protected override void AddFormElements()
 		{
-			DataLists dataLists = new DataLists();
-
 			cancelButton = textImageButtonFactory.Generate("Cancel");
 			saveButton = textImageButtonFactory.Generate("Continue");
 

@@ -88,8 +88,6 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			FlowLayoutWidget passwordPanel = new FlowLayoutWidget(FlowDirection.TopToBottom);
 			passwordPanel.HAnchor = HAnchor.ParentLeftRight;
 
-			FlowLayoutWidget fullPasswordWidget = new FlowLayoutWidget(FlowDirection.LeftToRight);
-			fullPasswordWidget.HAnchor = HAnchor.ParentLeftRight;
 			GuiWidget passwordLabel = LabelGenerator("Password".Localize(), 12, 28);
 			passwordPanel.AddChild(passwordLabel);
 			passwordField = new MHPasswordTextEditWidget("", pointSize: 12, tabIndex: 0, messageWhenEmptyAndNotSelected: "Enter your password".Localize());
@@ -104,8 +102,6 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			FlowLayoutWidget reenterPasswordPanel = new FlowLayoutWidget(FlowDirection.TopToBottom);
 			reenterPasswordPanel.HAnchor = HAnchor.ParentLeftRight;
 
-			FlowLayoutWidget fullReenterPasswordWidget = new FlowLayoutWidget(FlowDirection.LeftToRight);
-			fullReenterPasswordWidget.HAnchor = HAnchor.ParentLeftRight;
 			GuiWidget reenterPasswordLabel = LabelGenerator("Re-enter Password".Localize(), 12, 28);
 			reenterPasswordPanel.AddChild(reenterPasswordLabel);
 			reenterPasswordField = new MHPasswordTextEditWidget("", pointSize: 12, tabIndex: 0, messageWhenEmptyAndNotSelected: "Confirm your Password".Localize());

@@ -50,16 +50,16 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			linkButtonFactory.fontSize = 10;
 
 			//Email label + Field
-			FlowLayoutWidget usernamePanel = new FlowLayoutWidget(FlowDirection.TopToBottom);
-			usernamePanel.HAnchor = HAnchor.ParentLeftRight;
-			GuiWidget usernameLabel = LabelGenerator("Email Address".Localize(), 12, 28);
-			usernamePanel.AddChild(usernameLabel);
+			FlowLayoutWidget emailPanel = new FlowLayoutWidget(FlowDirection.TopToBottom);
+			emailPanel.HAnchor = HAnchor.ParentLeftRight;
+			GuiWidget emailLabel = LabelGenerator("Email Address".Localize(), 12, 28);
+			emailPanel.AddChild(emailLabel);
 			emailField = new MHTextEditWidget("", pointSize: 12, tabIndex: 0, messageWhenEmptyAndNotSelected: "Enter your email address".Localize());
 			emailField.HAnchor = HAnchor.ParentLeftRight;
-			usernamePanel.AddChild(emailField);
+			emailPanel.AddChild(emailField);
 			emailErrorMessage = ErrorMessageGenerator();
-			usernamePanel.AddChild(emailErrorMessage);
-			formContainer.AddChild(usernamePanel);
+			emailPanel.AddChild(emailErrorMessage);
+			formContainer.AddChild(emailPanel);
 
 			FlowLayoutWidget processingMessagePanel = new FlowLayoutWidget(FlowDirection.LeftToRight);
 			processingMessagePanel.HAnchor = HAnchor.ParentLeftRight;

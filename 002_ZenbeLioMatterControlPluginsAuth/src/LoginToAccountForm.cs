@@ -77,13 +77,13 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 
             // Username
-            FlowLayoutWidget fieldContainer = new FlowLayoutWidget(FlowDirection.TopToBottom, HAnchor.FitToChildren, VAnchor.FitToChildren);
-            fieldContainer.HAnchor = HAnchor.ParentLeftRight;
+            FlowLayoutWidget usernameContainer = new FlowLayoutWidget(FlowDirection.TopToBottom, HAnchor.FitToChildren, VAnchor.FitToChildren);
+            usernameContainer.HAnchor = HAnchor.ParentLeftRight;
 
            
-            GuiWidget label = LabelGenerator("Username or Email".Localize());
+            GuiWidget usernameLabel = LabelGenerator("Username or Email".Localize());
             LabelGenerator("A U.S. or Canadian mobile phone number".Localize(), fontSize: 9, height: 14);
-            fieldContainer.AddChild(label);
+            usernameContainer.AddChild(usernameLabel);
 
             usernameField = new MHTextEditWidget("", pixelWidth: 0, pixelHeight: 0, messageWhenEmptyAndNotSelected: "Enter your username or email address".Localize())
             {
@@ -99,44 +99,44 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
                 usernameField.Text = lastSessionUsername;
             }
 
-            fieldContainer.AddChild(usernameField);
+            usernameContainer.AddChild(usernameField);
 
             usernameErrorMessage = ErrorMessageGenerator();
 
-            fieldContainer.AddChild(usernameErrorMessage);
+            usernameContainer.AddChild(usernameErrorMessage);
 
-            formContainer.AddChild(fieldContainer);
+            formContainer.AddChild(usernameContainer);
 
             
             // Password
-            FlowLayoutWidget fieldContainer2 = new FlowLayoutWidget(FlowDirection.TopToBottom, HAnchor.FitToChildren, VAnchor.FitToChildren);
-            fieldContainer2.HAnchor = HAnchor.ParentLeftRight;
+            FlowLayoutWidget passwordContainer = new FlowLayoutWidget(FlowDirection.TopToBottom, HAnchor.FitToChildren, VAnchor.FitToChildren);
+            passwordContainer.HAnchor = HAnchor.ParentLeftRight;
 
             FlowLayoutWidget passwordLabelContainer = new FlowLayoutWidget(FlowDirection.LeftToRight, HAnchor.FitToChildren, VAnchor.FitToChildren);
             passwordLabelContainer.HAnchor = HAnchor.ParentLeftRight;
-            GuiWidget password = LabelGenerator("Password".Localize());
+            GuiWidget passwordLabel = LabelGenerator("Password".Localize());
 
             LabelGenerator("A U.S. or Canadian mobile phone number".Localize(), fontSize: 9, height: 14);
             forgotPasswordLink = linkButtonFactory.Generate("Forgot Password".Localize());
             forgotPasswordLink.VAnchor = VAnchor.ParentCenter;
 
-            passwordLabelContainer.AddChild(password);
+            passwordLabelContainer.AddChild(passwordLabel);
             passwordLabelContainer.AddChild(new HorizontalSpacer());
             passwordLabelContainer.AddChild(forgotPasswordLink);
 
-            fieldContainer2.AddChild(passwordLabelContainer);
+            passwordContainer.AddChild(passwordLabelContainer);
 
             passwordField = new MHPasswordTextEditWidget("", pixelWidth: 0, pixelHeight: 0, messageWhenEmptyAndNotSelected: "Enter your password".Localize())
             {
                 Name = "Login Password Edit",
                 HAnchor = HAnchor.ParentLeftRight
             };
-            fieldContainer2.AddChild(passwordField);
+            passwordContainer.AddChild(passwordField);
 
             passwordErrorMessage = ErrorMessageGenerator();
 
-            fieldContainer2.AddChild(passwordErrorMessage);
-            formContainer.AddChild(fieldContainer2);
+            passwordContainer.AddChild(passwordErrorMessage);
+            formContainer.AddChild(passwordContainer);
 
             FlowLayoutWidget processingMessageContainer = new FlowLayoutWidget(FlowDirection.LeftToRight, HAnchor.FitToChildren, VAnchor.FitToChildren);
             processingMessageContainer.HAnchor = HAnchor.ParentLeftRight;

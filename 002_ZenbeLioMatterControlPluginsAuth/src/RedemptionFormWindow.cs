@@ -9,20 +9,20 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 	public class RedemptionFormWindow : SystemWindow
 	{
-		private static RedemptionFormWindow authenticationWindow;
+		private static RedemptionFormWindow redemptionWindow;
 		private static bool windowIsOpen;
 
 		public static void Open()
 		{
 			if (!windowIsOpen)
 			{
-				authenticationWindow = new RedemptionFormWindow();
+				redemptionWindow = new RedemptionFormWindow();
 				windowIsOpen = true;
-				authenticationWindow.Closed += (sender, e) => { windowIsOpen = false; };
+				redemptionWindow.Closed += (sender, e) => { windowIsOpen = false; };
 			}
 			else
 			{
-				authenticationWindow?.BringToFront();
+				redemptionWindow?.BringToFront();
 			}
 		}
 
@@ -39,7 +39,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 		{
 			this.Title = "MatterControl: Redeem Code";
 
-			runOnRedemptionComplete += (Close);
+			runOnRedemptionComplete += Close;
 
 			ChangeToEnterCode();
 
@@ -68,7 +68,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 		public void ChangeToEnterCode()
 		{
-			runOnThemeChange = (ChangeToEnterCode);
+			runOnThemeChange = ChangeToEnterCode;
 			UiThread.RunOnIdle(DoChangeToEnterCode);
 		}
 
@@ -83,7 +83,7 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 
 		public void ChangeToCodeConfirm()
 		{
-			runOnThemeChange = (ChangeToCodeConfirm);
+			runOnThemeChange = ChangeToCodeConfirm;
 			UiThread.RunOnIdle(DoChangeToCodeConfirm);
 		}
 

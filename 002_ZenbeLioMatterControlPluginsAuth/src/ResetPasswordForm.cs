@@ -89,8 +89,6 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			//Password reset
 			FlowLayoutWidget newPasswordEdit = new FlowLayoutWidget(FlowDirection.TopToBottom);
 			newPasswordEdit.HAnchor = HAnchor.ParentLeftRight;
-			FlowLayoutWidget verticalFillEmailAddressLabel = new FlowLayoutWidget(FlowDirection.LeftToRight);
-			verticalFillEmailAddressLabel.HAnchor = HAnchor.ParentLeftRight;
 			GuiWidget newPasswordLabel = LabelGenerator(LocalizedString.Localize("New Password"));
 			newPasswordEdit.AddChild(newPasswordLabel);
 
@@ -105,8 +103,6 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 			//Confirm password
 			FlowLayoutWidget reenterNewPasswordEdit = new FlowLayoutWidget(FlowDirection.TopToBottom);
 			reenterNewPasswordEdit.HAnchor = HAnchor.ParentLeftRight;
-			FlowLayoutWidget verticalFillEmailAddressLabelReenterNewPassword = new FlowLayoutWidget(FlowDirection.LeftToRight);
-			verticalFillEmailAddressLabelReenterNewPassword.HAnchor = HAnchor.ParentLeftRight;
 			GuiWidget reenterNewPasswordLabel = LabelGenerator(LocalizedString.Localize("Re-enter New Password"));
 			reenterNewPasswordEdit.AddChild(reenterNewPasswordLabel);
 
