@@ -9,15 +9,15 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
     /// </summary>
     public class CloudShareInviteRequest : CloudShareWebRequestBase
     {
-        public ShareInviteResponse packageTokenResponse;
+        public ShareInviteResponse shareInviteResponse;
 
         /// <summary>
-        /// The server's code once ProcessResponse has set packageTokenResponse; before that (the
+        /// The server's code once ProcessResponse has set shareInviteResponse; before that (the
         /// client token request failed), the code of that failure.
         /// </summary>
         public string ErrorCode
         {
-            get { return packageTokenResponse != null ? packageTokenResponse.ErrorCode : errorCode; }
+            get { return shareInviteResponse != null ? shareInviteResponse.ErrorCode : errorCode; }
         }
 
         public CloudShareInviteRequest(string digitalItemKey, string emailAddress)
@@ -35,7 +35,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         /// </summary>
         protected override void SendRequest(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            ShareInviteResponse exportResponse;
+            ShareInviteResponse inviteResponse;
 
             RequestManager requestManager = new RequestManager();
             string jsonToSend = getJsonToSend();
@@ -44,10 +44,10 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
             if (requestManager.LastResponse == null)
             {
-                exportResponse = new ShareInviteResponse();
-                exportResponse.Status = "error";
-                exportResponse.ErrorMessage = "Unable to connect to server".Localize();
-                exportResponse.ErrorCode = "00";
+                inviteResponse = new ShareInviteResponse();
+                inviteResponse.Status = "error";
+                inviteResponse.ErrorMessage = "Unable to connect to server".Localize();
+                inviteResponse.ErrorCode = "00";
             }
             else
             {
@@ -55,18 +55,18 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
                 {
                     // A body of JSON null deserializes to null, and ProcessResponse then treats it
                     // as a failure.
-                    exportResponse = JsonConvert.DeserializeObject<ShareInviteResponse>(requestManager.LastResponse);
+                    inviteResponse = JsonConvert.DeserializeObject<ShareInviteResponse>(requestManager.LastResponse);
                 }
                 catch
                 {
-                    exportResponse = new ShareInviteResponse();
-                    exportResponse.Status = "error";
-                    exportResponse.ErrorMessage = "Unexpected response".Localize();
-                    exportResponse.ErrorCode = "01";
+                    inviteResponse = new ShareInviteResponse();
+                    inviteResponse.Status = "error";
+                    inviteResponse.ErrorMessage = "Unexpected response".Localize();
+                    inviteResponse.ErrorCode = "01";
                 }
             }
 
-            e.Result = exportResponse;
+            e.Result = inviteResponse;
 
         }
 
@@ -74,7 +74,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         {
             try
             {
-                packageTokenResponse = JsonConvert.DeserializeObject<ShareInviteResponse>(SerializeObject(responseValues));
+                shareInviteResponse = JsonConvert.DeserializeObject<ShareInviteResponse>(SerializeObject(responseValues));
             }
             catch
             {
@@ -87,13 +87,13 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         {
             // Any status other than exactly "success" counts as a failure, including a null
             // result.
-            packageTokenResponse = e.Result as ShareInviteResponse;
+            shareInviteResponse = e.Result as ShareInviteResponse;
 
-            switch (packageTokenResponse?.Status)
+            switch (shareInviteResponse?.Status)
             {
                 case "success":
 
-                    ProcessSuccessResponse(JsonConvert.DeserializeObject<JsonResponseDictionary>(SerializeObject(packageTokenResponse)));
+                    ProcessSuccessResponse(JsonConvert.DeserializeObject<JsonResponseDictionary>(SerializeObject(shareInviteResponse)));
                     OnRequestSuceeded();
 
                     break;

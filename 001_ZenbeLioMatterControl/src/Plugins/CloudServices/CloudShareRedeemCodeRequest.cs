@@ -20,15 +20,15 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
     /// </summary>
     public class CloudShareRedeemCodeRequest : CloudShareWebRequestBase
     {
-        public RedeemCodeResponse packageTokenResponse;
+        public RedeemCodeResponse redeemCodeResponse;
 
         /// <summary>
-        /// The server's code once ProcessResponse has set packageTokenResponse; before that (the
+        /// The server's code once ProcessResponse has set redeemCodeResponse; before that (the
         /// client token request failed), the code of that failure.
         /// </summary>
         public string ErrorCode
         {
-            get { return packageTokenResponse != null ? packageTokenResponse.ErrorCode : errorCode; }
+            get { return redeemCodeResponse != null ? redeemCodeResponse.ErrorCode : errorCode; }
         }
 
         public CloudShareRedeemCodeRequest(string shareCode)
@@ -45,7 +45,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         /// </summary>
         protected override void SendRequest(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            RedeemCodeResponse exportResponse;
+            RedeemCodeResponse redeemResponse;
 
             RequestManager requestManager = new RequestManager();
             string jsonToSend = getJsonToSend();
@@ -54,10 +54,10 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
             if (requestManager.LastResponse == null)
             {
-                exportResponse = new RedeemCodeResponse();
-                exportResponse.Status = "error";
-                exportResponse.ErrorMessage = "Unable to connect to server".Localize();
-                exportResponse.ErrorCode = "00";
+                redeemResponse = new RedeemCodeResponse();
+                redeemResponse.Status = "error";
+                redeemResponse.ErrorMessage = "Unable to connect to server".Localize();
+                redeemResponse.ErrorCode = "00";
             }
             else
             {
@@ -65,18 +65,18 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
                 {
                     // A body of JSON null gives a null result, which ProcessResponse treats as a
                     // failure.
-                    exportResponse = JsonConvert.DeserializeObject<RedeemCodeResponse>(requestManager.LastResponse);
+                    redeemResponse = JsonConvert.DeserializeObject<RedeemCodeResponse>(requestManager.LastResponse);
                 }
                 catch
                 {
-                    exportResponse = new RedeemCodeResponse();
-                    exportResponse.Status = "error";
-                    exportResponse.ErrorMessage = "Unexpected response".Localize();
-                    exportResponse.ErrorCode = "01";
+                    redeemResponse = new RedeemCodeResponse();
+                    redeemResponse.Status = "error";
+                    redeemResponse.ErrorMessage = "Unexpected response".Localize();
+                    redeemResponse.ErrorCode = "01";
                 }
             }
 
-            e.Result = exportResponse;
+            e.Result = redeemResponse;
 
         }
 
@@ -84,7 +84,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         {
             try
             {
-                packageTokenResponse = JsonConvert.DeserializeObject<RedeemCodeResponse>(SerializeObject(responseValues));
+                redeemCodeResponse = JsonConvert.DeserializeObject<RedeemCodeResponse>(SerializeObject(responseValues));
             }
             catch
             {
@@ -97,13 +97,13 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
         {
             // Only the exact status "success" succeeds. A null result, a missing status or any
             // other value takes the failure path.
-            packageTokenResponse = e.Result as RedeemCodeResponse;
+            redeemCodeResponse = e.Result as RedeemCodeResponse;
 
-            switch (packageTokenResponse?.Status)
+            switch (redeemCodeResponse?.Status)
             {
                 case "success":
 
-                    ProcessSuccessResponse(JsonConvert.DeserializeObject<JsonResponseDictionary>(SerializeObject(packageTokenResponse)));
+                    ProcessSuccessResponse(JsonConvert.DeserializeObject<JsonResponseDictionary>(SerializeObject(redeemCodeResponse)));
                     OnRequestSuceeded();
 
                     break;

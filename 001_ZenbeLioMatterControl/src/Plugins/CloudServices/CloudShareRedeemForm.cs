@@ -137,12 +137,12 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 				HAnchor = HAnchor.ParentLeftRight
 			};
 
-			TextWidget yourNameLabel = new TextWidget(formLabel, textColor: ActiveTheme.Instance.PrimaryTextColor, pointSize: 16)
+			TextWidget headerMessage = new TextWidget(formLabel, textColor: ActiveTheme.Instance.PrimaryTextColor, pointSize: 16)
 			{
 				VAnchor = VAnchor.ParentCenter,
 				Margin = new BorderDouble(10, 0, 10, 12)
 			};
-			headerRow.AddChild(yourNameLabel);
+			headerRow.AddChild(headerMessage);
 
 			FlowLayoutWidget contentRow = new FlowLayoutWidget();
 			headerRow.HAnchor = HAnchor.ParentLeftRight;
@@ -350,12 +350,12 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			processingMessage.Visible = true;
 
 			redeemRequest = new CloudShareRedeemCodeRequest (codeInput.Text);
-			redeemRequest.RequestSucceeded += request_InviteRequestSucceeded;
-			redeemRequest.RequestFailed += request_InviteRequestFailed;
+			redeemRequest.RequestSucceeded += request_RedeemRequestSucceeded;
+			redeemRequest.RequestFailed += request_RedeemRequestFailed;
 			redeemRequest.Request();
 		}
 
-		private void request_InviteRequestSucceeded(object sender, EventArgs e) 
+		private void request_RedeemRequestSucceeded(object sender, EventArgs e) 
 		{
 			if (redeemRequest.ErrorCode == null) 
 			{
@@ -380,7 +380,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			}
 		}
 
-		private void request_InviteRequestFailed(object sender, EventArgs e) 
+		private void request_RedeemRequestFailed(object sender, EventArgs e) 
 		{
 			UiThread.RunOnIdle(() =>
 				{

@@ -133,7 +133,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 
 				if (ReportProgressAction != null)
 				{
-					ReportProgressAction.Invoke((double)byteSum / (double)fileSize, "Uploading...".Localize(), out contineProcessing);
+					ReportProgressAction.Invoke(byteSum / fileSize, "Uploading...".Localize(), out contineProcessing);
 				}
 			}
 
@@ -152,9 +152,8 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 			try
 			{
 				wresp = wr.GetResponse();
-				Stream stream2 = wresp.GetResponseStream();
-				using StreamReader reader2 = new StreamReader(stream2);
-				return reader2.ReadToEnd();
+				using StreamReader reader = new StreamReader(wresp.GetResponseStream());
+				return reader.ReadToEnd();
 			}
 			catch (Exception)
 			{

@@ -58,7 +58,7 @@ namespace ZenbeLio.MatterControl.PrintLibrary.Provider
 		{
 			bool validCollectionLoaded = false;
 			LibraryProviderCloud cloudLibraryProvider = sender as LibraryProviderCloud;
-			if ((sender as LibraryProviderCloud).HasValidItems)
+			if (cloudLibraryProvider.HasValidItems)
 			{
 				validCollectionLoaded = true;
 			}
