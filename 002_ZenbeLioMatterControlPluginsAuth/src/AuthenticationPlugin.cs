@@ -66,10 +66,10 @@ namespace ZenbeLio.MatterControl.Plugins.AuthenticationPlugin
 				offlineIndicator.Margin = new BorderDouble(0, 0, 1, 2);
 				offlineIndicator.VAnchor = VAnchor.ParentTop;
 				offlineIndicator.Visible = false;
-				offlineIndicator.MouseUp += new EventHandler<MouseEventArgs>((s, e) =>
+				offlineIndicator.MouseUp += (s, e) =>
 				{
 					Console.WriteLine("offlinestatus");
-				});
+				};
 				AddChild(onlineIndicator);
 				AddChild(offlineIndicator);
 			}

@@ -76,7 +76,7 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 		{
 			if (downloadSize > 0)
 			{
-				downloadPercent = ((double)e.BytesReceived) / ((double)downloadSize);
+				downloadPercent = (double)e.BytesReceived / downloadSize;
 			}
 		}
 

@@ -357,21 +357,21 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 
 		private string GetAvrConfigPath()
 		{
-			string appPath;
+			string configPath;
 			if (OsInformation.OperatingSystem == OSType.Windows)
 			{
-				appPath = Path.Combine("..", "avrdude_files", "avrdude.conf");
-				if(!File.Exists(appPath))
+				configPath = Path.Combine("..", "avrdude_files", "avrdude.conf");
+				if(!File.Exists(configPath))
 				{
-					appPath = Path.Combine(".", "avrdude_files", "avrdude.conf");
+					configPath = Path.Combine(".", "avrdude_files", "avrdude.conf");
 				}
 			}
 			else
 			{
-				appPath = Path.Combine (ApplicationDataStorage.Instance.ApplicationPath, "avrdude-mac.conf");
+				configPath = Path.Combine (ApplicationDataStorage.Instance.ApplicationPath, "avrdude-mac.conf");
 			}
 
-			return appPath;
+			return configPath;
 		}
 
 		private static void RunAvrDude(FirmwareUpdateController instance, string commandString)
@@ -400,25 +400,25 @@ namespace ZenbeLio.MatterControl.Plugins.MarlinFirmwareUpdatePlugin
 
 			firmwareModificationProcess.StartInfo.FileName = appPath;
 			firmwareModificationProcess.StartInfo.UseShellExecute = false;
-			firmwareModificationProcess.ErrorDataReceived += new DataReceivedEventHandler((sender, args) =>
+			firmwareModificationProcess.ErrorDataReceived += (sender, args) =>
 			{                   
 				string message = args.Data;
-				UiThread.RunOnIdle((Action)delegate
+				UiThread.RunOnIdle(delegate
 				{
 					instance.OnErrorMessage(new StringEventArgs(message));
 
 				});
-			});
+			};
 
-			firmwareModificationProcess.OutputDataReceived += new DataReceivedEventHandler((sender, args) =>
+			firmwareModificationProcess.OutputDataReceived += (sender, args) =>
 			{                   
 				string message = args.Data;
-				UiThread.RunOnIdle((Action)delegate
+				UiThread.RunOnIdle(delegate
 				{
 					instance.OnOutputMessage(new StringEventArgs(message));
 
 				});
-			});
+			};
 
 			firmwareModificationProcess.Start();
 			firmwareModificationProcess.BeginOutputReadLine();

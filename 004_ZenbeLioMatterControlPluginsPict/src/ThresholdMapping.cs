@@ -31,7 +31,7 @@ namespace ZenbeLio.MatterControl.Plugins.PictureCreator
             }
             else
             {
-                output = (double)(inValue0To255 - start0To255) / (double)(end0To255 - start0To255);
+                output = (double)(inValue0To255 - start0To255) / (end0To255 - start0To255);
                 if (output < 0 || output > 255)
                 {
                     throw new ArgumentOutOfRangeException();
