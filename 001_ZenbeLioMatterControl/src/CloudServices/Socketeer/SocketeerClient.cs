@@ -107,7 +107,7 @@ namespace CloudServices.Socketeer
 			}
 		}
 
-		private static string ExecuteRequest2(string url, string postData)
+		private static string ExecuteHttpClientRequest(string url, string postData)
 		{
 			using (var client = new System.Net.Http.HttpClient())
 			{
@@ -357,10 +357,10 @@ namespace CloudServices.Socketeer
 
 		private async void DigitalItem_RequestSucceededAsync(object sender, ZenbeLio.MatterControl.VersionManagement.ResponseSuccessEventArgs<DigitalItemRetrieveResponse> e)
 		{
-			DigitalItemRetrieveResponse ds = e.ResponseItem;
-			if (ds.Status == "success")
+			DigitalItemRetrieveResponse response = e.ResponseItem;
+			if (response.Status == "success")
 			{
-				DigitalItemData digitalItem = ds.DigitalItem;
+				DigitalItemData digitalItem = response.DigitalItem;
 				string partPath = await LibraryProviderCloud.DownloadDigitalItem(null, digitalItem);
 				QueueData.Instance.AddItem(new PrintItemWrapper(new PrintItem(digitalItem.Name, partPath)), 0);
 

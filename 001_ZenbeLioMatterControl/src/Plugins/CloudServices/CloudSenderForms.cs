@@ -211,7 +211,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 		private Button continueButton;
 		private TextWidget processingMessage;
 		private CheckBox sendPreslicedCheckbox;
-		private CheckBox onlyShowAvailablePrinters;
+		private CheckBox showUnavailablePrinters;
 		FlowLayoutWidget deviceListContainer;
 		List<KeyedRadioButton> DeviceButtonList = new List<KeyedRadioButton>();
 		private DeviceListRequest request;
@@ -220,19 +220,19 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 		protected override void AddHandlers()
 		{
-			cancelButton.Click += new EventHandler((object sender, EventArgs e) => this.CloseOnIdle());
+			cancelButton.Click += (sender, e) => this.CloseOnIdle();
 
-			continueButton.Click += new EventHandler((object sender, EventArgs e) =>
+			continueButton.Click += (sender, e) =>
 			{
-				string selectedDeviceName = GetSelectedDeviceToken();
+				string selectedDeviceToken = GetSelectedDeviceToken();
 				string displayName = GetSelectedDeviceName();
 
-				if (selectedDeviceName != null)
+				if (selectedDeviceToken != null)
 				{
 					//send print format (sliced or unsliced)
 					parentWindow.SendFilesPresliced = sendPreslicedCheckbox.Checked;
 
-					parentWindow.SelectedDeviceToken = selectedDeviceName;
+					parentWindow.SelectedDeviceToken = selectedDeviceToken;
 					parentWindow.SelectedDeviceName = displayName;
 					parentWindow.ChangeToSendProcess();
 				}
@@ -241,7 +241,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 					processingMessage.Text = LocalizedString.Localize("Oops! Please select a device to continue.");
 					processingMessage.Visible = true;
 				}
-			});
+			};
 
 			UiThread.RunOnIdle(LoadAvailableDevices);
 		}
@@ -278,16 +278,16 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 				TextColor = ActiveTheme.Instance.PrimaryTextColor
 			};
 
-			onlyShowAvailablePrinters = new CheckBox("Show unavailable printers") {
+			showUnavailablePrinters = new CheckBox("Show unavailable printers") {
 				HAnchor = HAnchor.ParentLeft,
 				Margin = new BorderDouble(0, 4),
 				TextColor = ActiveTheme.Instance.PrimaryTextColor
 			};
 
-			onlyShowAvailablePrinters.CheckedStateChanged += new EventHandler((object sender, EventArgs e) => { 
+			showUnavailablePrinters.CheckedStateChanged += (sender, e) => { 
 				foreach (KeyedRadioButton rb in DeviceButtonList) 
 				{ 
-					if( rb.Text.Contains("Offline") && !onlyShowAvailablePrinters.Checked)
+					if( rb.Text.Contains("Offline") && !showUnavailablePrinters.Checked)
 					{
 						rb.Visible = false;
 					}else
@@ -295,10 +295,10 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 						rb.Visible = true;
 					}
 				}
-			});
+			};
 
 			formContainer.AddChild (sendPreslicedCheckbox);
-			formContainer.AddChild (onlyShowAvailablePrinters);
+			formContainer.AddChild (showUnavailablePrinters);
 
 			buttonBottomPanel.AddChild (continueButton);
 			buttonBottomPanel.AddChild (new HorizontalSpacer());

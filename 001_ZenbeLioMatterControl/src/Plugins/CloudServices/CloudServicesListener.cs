@@ -291,7 +291,6 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 		{
 			NatUtility.DeviceFound -= DeviceFound;
 			NatUtility.DeviceLost -= DeviceLost;
-			var device = args.Device;
 		}
 
 		private void StartTcpListening(int portNumber)
@@ -350,7 +349,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 				{
 					Console.WriteLine("File received: {0}".FormatWith(filePath));
 
-					using ZipArchive selectedCMP = new ZipArchive(System.IO.File.OpenRead(filePath), ZipArchiveMode.Read, false, Encoding.UTF8);
+					using ZipArchive packageArchive = new ZipArchive(System.IO.File.OpenRead(filePath), ZipArchiveMode.Read, false, Encoding.UTF8);
 
 					string extractPackagePath = Path.Combine(ApplicationDataStorage.Instance.ApplicationTempDataPath, "package-extract");
 					string sourcePackagePath = Path.Combine(ApplicationDataStorage.Instance.ApplicationTempDataPath, "package-extract");
@@ -425,13 +424,13 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 		private PrintItem GetPrintItemFromFile(string fileName, string displayName)
 		{
 		
-			PrintItem clonedItem;
+			PrintItem printItem;
 
-			clonedItem = new PrintItem();
-			clonedItem.FileLocation = fileName;
-			clonedItem.Name = displayName;
+			printItem = new PrintItem();
+			printItem.FileLocation = fileName;
+			printItem.Name = displayName;
 
-			return clonedItem;
+			return printItem;
 		}
 
 		public void EmptyFolder(DirectoryInfo directory)

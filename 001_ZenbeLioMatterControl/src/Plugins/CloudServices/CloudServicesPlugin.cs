@@ -289,8 +289,6 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 
 		private void request_DeviceRequestSucceeded(object sender, EventArgs e)
 		{
-			String deviceToken = tokenRequest.ErrorCode;
-
 			DeviceTokenAvailable(ActivePrinterProfile.Instance.ActivePrinter);
 			deviceTokenRequested = false;
 

@@ -240,7 +240,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
                 state.workSocket = client;
 
                 // Begin receiving the data from the remote device.
-                client.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,
+                client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None,
                     new AsyncCallback(ReceiveCallback), state);
             }
             catch (Exception e)
@@ -269,7 +269,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
                     state.sb.Append(Encoding.ASCII.GetString(state.buffer, 0, bytesRead));
 
                     // Get the rest of the data.
-                    client.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,
+                    client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None,
                         new AsyncCallback(ReceiveCallback), state);
                 }
                 else
@@ -326,13 +326,12 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
             byte[] markEOFBytes = Encoding.ASCII.GetBytes(markEOF);
 
             // Begin sending the data to the remote device.
-            client.BeginSend(markEOFBytes, 0, markEOFBytes.Length, 0,
+            client.BeginSend(markEOFBytes, 0, markEOFBytes.Length, SocketFlags.None,
                 new AsyncCallback(EndOfFileSendCallback), client);
         }
 
         private void EndOfFileSendCallback(IAsyncResult ar)
         {
-            Socket client = (Socket)ar.AsyncState;
             Console.WriteLine("File transfer complete!");
         }
 

@@ -27,7 +27,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 		private Button doneButton;
 		private TextWidget processingMessage;
 		private CheckBox sendPreslicedCheckbox;
-		private CheckBox onlyShowAvailablePrinters;
+		private CheckBox showUnavailablePrinters;
 		private FlowLayoutWidget deviceListContainer;
 		private KeyedRadioButton shareCodeRadioButton;
 		private KeyedRadioButton shareEmailRadioButton;

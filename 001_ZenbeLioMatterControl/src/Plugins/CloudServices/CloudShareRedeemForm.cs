@@ -32,7 +32,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 		private TextWidget processingMessage;
 
 		private CheckBox sendPreslicedCheckbox;
-		private CheckBox onlyShowAvailablePrinters;
+		private CheckBox showUnavailablePrinters;
         protected ValidationMethods validationMethods;
 
 		private FlowLayoutWidget deviceListContainer;

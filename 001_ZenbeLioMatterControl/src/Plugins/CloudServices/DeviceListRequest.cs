@@ -104,7 +104,7 @@ namespace ZenbeLio.MatterControl.Plugins.CloudServices
 			}
 			else
 			{
-				Console.WriteLine(string.Format("Request Failed: Unknown Reason"));
+				Console.WriteLine("Request Failed: Unknown Reason");
 			}
 		}
 
