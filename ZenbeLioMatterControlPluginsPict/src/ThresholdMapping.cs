@@ -14,8 +14,7 @@ namespace ZenbeLio.MatterControl.Plugins.PictureCreator
 
         public ThresholdMapping(int start0To255, int end0To255)
 	    {
-            this.start0To255 = Math.Min(start0To255, 254);
-            this.end0To255 = Math.Max(end0To255, start0To255 + 1);
+            AdjustThresholds(start0To255, end0To255);
 	    }
 
         protected double GetThresholded0To1 (int inValue0To255)
